@@ -1,0 +1,18 @@
+namespace pdrcmd
+{
+public enum TaskStatus
+    {
+        /// <summary>
+        /// Stopped with errors
+        /// </summary>
+        FAILED = 0,
+        /// <summary>
+        /// Successfully completed
+        /// </summary>
+        COMPLETED = 1,
+        /// <summary>
+        /// Not started/in-process
+        /// </summary>
+        PENDING = 2
+    }
+}
