@@ -283,7 +283,7 @@ namespace pdrcmd
                     sqCmd.Connection = sqConnection;
                     sqCmd.Parameters.Clear();
 
-                    if (type == ProtocolType.PENDING)
+                    if (type == ProtocolType.SUCCESS)
                     {
                         sqCmd.CommandText = "SELECT RelSrcPath, Type, Status, Reason FROM Files WHERE Status=@param1";
                         sqCmd.Parameters.AddWithValue("@param1", (int)Status.COMPLETED);
@@ -723,7 +723,7 @@ namespace pdrcmd
             {
                 try
                 {
-                    var sqString = "INSERT INTO Statistics ('ID','SucceedFiles','FailedFiles','SucceedBytes') VALUES (\"1\",0,0,0)";
+                    var sqString = "INSERT INTO Statistics ('ID','SucceedFiles','FailedFiles','SucceedBytes') VALUES ('1',0,0,0)";
                     sqConnection.Open();
                     new SqliteCommand(sqString, sqConnection).ExecuteNonQuery();
                     sqConnection.Close();

@@ -224,7 +224,7 @@ namespace pdrcmd
             {
                 using (var md5 = MD5.Create())
                 {
-                    using (var stream = File.OpenRead(filePath))
+                    using (var stream = System.IO.File.OpenRead(filePath))
                     {
                         hash = md5.ComputeHash(stream);
                     }
@@ -232,7 +232,7 @@ namespace pdrcmd
             }
             else
             {
-                using (var stream = File.OpenRead(filePath))
+                using (var stream = System.IO.File.OpenRead(filePath))
                 {
                     hash = GetHashFromStream(stream, partCount);
                 }
@@ -422,7 +422,7 @@ namespace pdrcmd
         {
             string absolutePath = string.Empty;
             
-            if (type == SystemType.POSIX)
+            if (type == SystemType.FILE_SYSTEM)
             {
                 absolutePath = Path.Combine(srcPath, relativePath);
             }
@@ -453,7 +453,7 @@ namespace pdrcmd
             string alignedRelativePath;
             if (Path.DirectorySeparatorChar == '\\')
             {
-                if (type == SystemType.POSIX)
+                if (type == SystemType.FILE_SYSTEM)
                 {
                     alignedRelativePath = relativePath.Replace('\\', '/');
                 }
@@ -492,7 +492,7 @@ namespace pdrcmd
         {
             NotificationEventType eventTypeMapped = NotificationEventType.UNKNOWN;
 
-            if (deviceType == NotificationDeviceType.DELLECS)
+            if (deviceType == NotificationDeviceType.IBMCOS)
             {
                 switch (eventType.ToLower())
                 {

@@ -65,7 +65,7 @@ namespace pdrcmd
             amzDestConfiguration.ResignRetries = true;
             amzDestConfiguration.BufferSize = _settings.BufferSizeBytes;
 
-            if (_task.DestSignatureVersion != DestinationSignatureVersion.None)
+            if (_task.DestSignatureVersion != SignatureVersion.Default)
             {
                 amzDestConfiguration.SignatureVersion = _task.DestSignatureVersion.ToString();
             }
@@ -84,7 +84,7 @@ namespace pdrcmd
                 amazSrcConfiguration.ResignRetries = true;
                 amazSrcConfiguration.BufferSize = _settings.BufferSizeBytes;
 
-                if (_task.SrcSignatureVersion != SourceSignatureVersion.None)
+                if (_task.SrcSignatureVersion != SignatureVersion.Default)
                 {
                     amazSrcConfiguration.SignatureVersion = _task.SrcSignatureVersion.ToString();
                 }
@@ -96,7 +96,7 @@ namespace pdrcmd
                 amazonS3SrcClient = new Amazon.S3.AmazonS3Client(_task.SrcAccessKey, _task.SrcSecretKey, amazSrcConfiguration);
             }
 
-            if (_task.SrcSysType == SystemType.Local)
+            if (_task.SrcSysType == SystemType.FILE_SYSTEM)
             {
                 enumerationThread = new System.Threading.Thread(() =>
                 {
@@ -194,7 +194,7 @@ namespace pdrcmd
                                 {
                                     if (MatchedObjectsNeedToAddToDatabaseList.Count >= 1000)
                                     {
-                                        _fileDatabase.AddFiles(MatchedObjectsNeedToAddToDatabaseList, bUpdateExisting: true);
+                                        _fileDatabase.AddFiles(MatchedObjectsNeedToAddToDatabaseList, bUpdateStatistics: true);
                                         MatchedObjectsNeedToAddToDatabaseList.Clear();
                                     }
                                 }
@@ -216,7 +216,7 @@ namespace pdrcmd
                         {
                             if (MatchedObjectsNeedToAddToDatabaseList.Count > 0)
                             {
-                                _fileDatabase.AddFiles(MatchedObjectsNeedToAddToDatabaseList, bUpdateExisting: true);
+                                _fileDatabase.AddFiles(MatchedObjectsNeedToAddToDatabaseList, bUpdateStatistics: true);
                                 MatchedObjectsNeedToAddToDatabaseList.Clear();
                             }
                         }
@@ -333,7 +333,7 @@ namespace pdrcmd
                             {
                                 try
                                 {
-                                    if (_task.SrcSysType == SystemType.Local)
+                                    if (_task.SrcSysType == SystemType.FILE_SYSTEM)
                                     {
                                         destObjHash = GetHash(srcFileInfo, "", "", null, partSizeList, absSourcePath);
                                     }
@@ -366,7 +366,7 @@ namespace pdrcmd
                             var partSizeList = new List<long>();
                             try
                             {
-                                if (_task.SrcSysType == SystemType.Local)
+                                if (_task.SrcSysType == SystemType.FILE_SYSTEM)
                                 {
                                     destObjHash = GetHash(srcFileInfo, "", "", null, partSizeList, absSourcePath);
                                 }
@@ -405,7 +405,7 @@ namespace pdrcmd
 
                 if (objSizeMatchStatus)
                 {
-                    if (_task.SrcSysType == SystemType.Local)
+                    if (_task.SrcSysType == SystemType.FILE_SYSTEM)
                     {
                         _verifyStatisticsManager.IncreaseHashMatched(srcFileInfo.Size);
                         System.Threading.Interlocked.Increment(ref _consoleHelper.TotalMatchedFiles);

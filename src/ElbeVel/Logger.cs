@@ -210,7 +210,7 @@ namespace pdrcmd
             LogInfo("*");
             LogInfo(@"Storage Replicator '" + utility.MapOperationTypeToString(operation) + @"' (version: " + Assembly.GetEntryAssembly().GetName().Version +") ");
 
-            if (taskConfiguration.SrcSysType == SystemType.FILE)
+            if (taskConfiguration.SrcSysType == SystemType.FILE_SYSTEM)
             {
                 LogInfo(@"* Source path: " + taskConfiguration.SrcPath);
             }

@@ -135,7 +135,7 @@ namespace pdrcmd
 
                             if (IsValidNotification)
                             {
-                                if (notificationEventType == NotificationEventType.PUT)
+                                if (notificationEventType == NotificationEventType.OBJECT_WRITE)
                                 {
                                     if (string.Equals(_task.SrcBucketName.ToLower(), notification.BucketName.ToLower()) &&
                                         notification.ObjectKey.StartsWith(_task.SrcPath, true, null))

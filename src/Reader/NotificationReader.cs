@@ -56,7 +56,7 @@ namespace pdrcmd
             amzConfiguration.ForcePathStyle = _task.SrcForcePathStyle;
             amzConfiguration.ResignRetries = true;
             amzConfiguration.BufferSize = _settings.BufferSizeBytes;
-            if (_task.SrcSignatureVersion != SignatureType.NA)
+            if (_task.SrcSignatureVersion != SignatureVersion.Default)
             {
                 amzConfiguration.SignatureVersion = _task.SrcSignatureVersion.ToString();
             }
@@ -138,6 +138,11 @@ namespace pdrcmd
         override public long GetLastObjectTime()
         {
             return _lastObjectTime;
+        }
+
+        override public Stream GetFileStream(File fileInfo, long startOffset, long end)
+        {
+            throw new NotSupportedException();
         }
 
         override public LorralinS3Object GetS3Object(File fileInfo, long startOffset, long end = 0, bool isStreamRequired = false, bool isPropertiesRequired = true)

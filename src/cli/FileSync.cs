@@ -407,7 +407,8 @@ namespace pdrcmd
                     else if ((_consoleArguments.OperationType == OperationType.SHOW && !_consoleArguments.ShowAllTasks) //Show all tasks is not applicable
                         || _consoleArguments.OperationType == OperationType.COPY
                         || _consoleArguments.OperationType == OperationType.RETRY
-                        || _consoleArguments.OperationType == OperationType.VERIFY)
+                        || _consoleArguments.OperationType == OperationType.VERIFY
+                        || _consoleArguments.OperationType == OperationType.REPLICATE)
                     {
                         if (!filteredTaskList[0].HasConfigEntry)
                         {
@@ -857,9 +858,9 @@ namespace pdrcmd
                         string fullDBFilePath = Path.Join(_configurationManager.settings.DatabasePath, DBFilePath);
                         try
                         {
-                            if (File.Exists(fullDBFilePath))
+                            if (System.IO.File.Exists(fullDBFilePath))
                             {
-                                File.Delete(fullDBFilePath);
+                                System.IO.File.Delete(fullDBFilePath);
                             }
                         }
                         catch (Exception) { }

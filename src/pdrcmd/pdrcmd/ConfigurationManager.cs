@@ -40,7 +40,7 @@ namespace pdrcmd
                     this.databaseFolderPath = Path.GetDirectoryName(this.configFileFullPath);
                 }
                 // read contents
-                var jsonData = File.ReadAllText(this.configFileFullPath);
+                var jsonData = System.IO.File.ReadAllText(this.configFileFullPath);
                 var jsonOptions = new JsonSerializerOptions
                 {
                     PropertyNameCaseInsensitive = true,

@@ -53,7 +53,7 @@ namespace pdrcmd
             amzConfiguration.AllowAutoRedirect = false;
             amzConfiguration.ServiceURL = _task.DestSrvUrl;
             amzConfiguration.ForcePathStyle = _task.DestForcePathStyle;
-            if (_task.DestSignatureVersion != SignatureVersion.DEFAULT)
+            if (_task.DestSignatureVersion != SignatureVersion.Default)
             {
                 amzConfiguration.SignatureVersion = _task.DestSignatureVersion.ToString();
             }
@@ -377,7 +377,7 @@ namespace pdrcmd
                         }
 
                         // Mime type
-                        if (_task.SrcSysType == SystemType.FILESYSTEM || tmpLorralinS3Obj.contentType == null)
+                        if (_task.SrcSysType == SystemType.FILE_SYSTEM || tmpLorralinS3Obj.contentType == null)
                         {
                             initiateMultiPartUploadRequest.Headers.ContentType = "application/octet-stream";
                         }
@@ -538,7 +538,7 @@ namespace pdrcmd
                     putObjRequest.Headers.ContentLength = fileInfo.Size;
 
                     // Mime type
-                    if (_task.SrcSysType == SystemType.FILESYSTEM || s3Obj.contentType == null)
+                    if (_task.SrcSysType == SystemType.FILE_SYSTEM || s3Obj.contentType == null)
                     {
                         putObjRequest.Headers.ContentType = "application/octet-stream";
                     }
@@ -846,7 +846,7 @@ namespace pdrcmd
                 {
                     #region "Obtain Stream"
 
-                    if (_task.SrcSysType == SystemType.FILESYSTEM)
+                    if (_task.SrcSysType == SystemType.FILE_SYSTEM)
                     {
                         s3Obj.stream = _fsSrcReader.GetFileStream(fiInfo.FileInfo, fiInfo.FilePosition, fiInfo.FilePosition + fiInfo.PartSize);
                     }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using pdrcmd.Database;
 using Amazon.S3;
 using Amazon.S3.Model;
 
@@ -26,7 +25,7 @@ namespace pdrcmd
         private ObjectPropertiesHelper _objectPropertiesHelper;
         private long _lastObjectTime = 0;
         private Utility utility = new Utility();
-        private List<Database.File> _failedDirectoryList = [];
+        private List<File> _failedDirectoryList = [];
 
         public S3SourceReader(GlobalSettings settings, OperationType operationType, TaskConfiguration task, FileQueue srcReaderHelper,
             FileDatabase fileDatabase, StatisticsManager statisticsManager, ConsoleHelper consoleHelper, Logger logger)
@@ -93,7 +92,7 @@ namespace pdrcmd
                                 }
                                 if (isObjectToBeQueued)
                                 {
-                                    pdrcmd.Database.File file = new()
+                                    File file = new()
                                     {
                                         RelativePath = utility.GetS3CompatibleRelativePath(_task.SrcPath, s3Object.Key),
                                         Size = s3Object.Size,
@@ -121,7 +120,7 @@ namespace pdrcmd
                         {
                             if (!_failedDirectoryList.Any(x => x.RelativePath == utility.GetS3CompatibleRelativePath(_task.SrcPath, s3Object.Key)))
                             {
-                                pdrcmd.Database.File file = new()
+                                File file = new()
                                 {
                                     RelativePath = utility.GetS3CompatibleRelativePath(_task.SrcPath, s3Object.Key),
                                     Status = Status.FAILED,
@@ -129,7 +128,7 @@ namespace pdrcmd
                                     JobSeqNum = _task.TaskCurSeqNum,
                                     FailureReason = FailureCategory.READ
                                 };
-                                List<pdrcmd.Database.File> failedFileList = [file];
+                                List<File> failedFileList = [file];
                                 _fileDatabase.AddFiles(failedFileList, false);
                             }
                             Interlocked.Increment(ref _consoleHelper.TotalProcessedFiles);
@@ -168,7 +167,7 @@ namespace pdrcmd
             _fileDatabase.UpdateRecursiveFiles(_task.TaskCurSeqNum);
             do
             {
-                List<Database.File> failedFileList = _fileDatabase.GetFailedDirectoryOrFileList(_task.TaskCurSeqNum, latestCheckpoint);
+                List<File> failedFileList = _fileDatabase.GetFailedDirectoryOrFileList(_task.TaskCurSeqNum, latestCheckpoint);
                 failedRecordsCount = failedFileList.Count;
                 foreach (var file in failedFileList)
                 {
@@ -184,7 +183,7 @@ namespace pdrcmd
                             Key = absFilePath
                         };
                         var response = GetObjectAsync(request).GetAwaiter().GetResult();
-                        Database.File item = new();
+                        File item = new();
                         if (!string.IsNullOrEmpty(_task.SrcPath))
                         {
                             item.RelativePath = Path.GetRelativePath(_task.SrcPath, response.Key);
@@ -210,7 +209,7 @@ namespace pdrcmd
                     }
                     catch (Exception exception)
                     {
-                        Database.File item = new()
+                        File item = new()
                         {
                             RelativePath = Path.GetRelativePath(_task.SrcPath, file.RelativePath),
                             Status = Status.FAILED,
@@ -218,7 +217,7 @@ namespace pdrcmd
                             JobSeqNum = _task.TaskCurSeqNum,
                             FailureReason = FailureCategory.READ
                         };
-                        List<Database.File> failedFileList2 = [item];
+                        List<File> failedFileList2 = [item];
                         _fileDatabase.UpdateFileStatusTrans(failedFileList2);
                         Interlocked.Increment(ref _consoleHelper.TotalProcessedFiles);
                         _statisticsManager.IncreaseFailedFileCount();
@@ -238,7 +237,7 @@ namespace pdrcmd
             return (_statisticsManager.NeedToAbortApplication() || bNeedToStopEnumeration);
         }
 
-        public override Stream GetFileStream(Database.File fileInfo, long startOffset, long end)
+        public override Stream GetFileStream(File fileInfo, long startOffset, long end)
         {
             throw new NotImplementedException();
         }
@@ -271,7 +270,7 @@ namespace pdrcmd
             enumThread.Join();
         }
 
-        public override LorralinS3Object GetS3Object(Database.File fileInfo, long startOffset, long end = 0,
+        public override LorralinS3Object GetS3Object(File fileInfo, long startOffset, long end = 0,
             Boolean isStreamRequired = false, Boolean isPropertiesRequired = true)
         {
             LorralinS3Object item = new LorralinS3Object();
@@ -354,8 +353,8 @@ namespace pdrcmd
     {
         public abstract void StartEnumeration();
         public abstract void StopEnumeration(Boolean NeedToStopEnumeration = false);
-        public abstract Stream GetFileStream(Database.File fileInfo, long startOffset, long end = 0);
-        public abstract LorralinS3Object GetS3Object(Database.File fileInfo, long startOffset, long end = 0,
+        public abstract Stream GetFileStream(File fileInfo, long startOffset, long end = 0);
+        public abstract LorralinS3Object GetS3Object(File fileInfo, long startOffset, long end = 0,
             Boolean isStreamRequired = false, Boolean isPropertiesRequired = true);
         public abstract long GetLastObjectTime();
         public abstract void Wait();

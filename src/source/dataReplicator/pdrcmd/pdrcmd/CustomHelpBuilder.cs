@@ -126,7 +126,7 @@ namespace pdrcmd
             return base.ArgumentDescriptor(argument);
         }
 
-        protected override System.Collections.Generic.IReadOnlyCollection<string> SplitText(string text, int maxLength)
+        protected override System.Collections.Generic.IReadOnlyList<string> SplitText(string text, int maxLength)
         {
             return base.SplitText(text, maxLength);
         }

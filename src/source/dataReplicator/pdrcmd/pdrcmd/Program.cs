@@ -35,9 +35,9 @@ namespace pdrcmd
             consoleParameters = ArgumentParser(args);
 
             LicenseManager licenseManager = new LicenseManager();
-            ulong licenseResult;
+            ulong licenseResult = 0;
 
-            if (consoleParameters.OperationType != OperationType.SHOW && licenseManager.VerifyLicense(out licenseResult))
+            if (consoleParameters.OperationType == OperationType.SHOW || licenseManager.VerifyLicense(out licenseResult))
             { 
 
                 try
@@ -98,7 +98,7 @@ namespace pdrcmd
             Argument<ProtocolType> arg = new Argument<ProtocolType>();
             arg.SetDefaultValue(ProtocolType.ALL);
             Option<FileInfo> fileInfoOption = new Option<FileInfo>("--file");
-            fileInfoOption.Required = true;
+            fileInfoOption.IsRequired = true;
 
             /* start of protocol */
             var protocol = new Command("protocol", "Create protocol for copied files of selected task")

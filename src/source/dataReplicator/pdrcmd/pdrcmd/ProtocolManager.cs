@@ -41,7 +41,7 @@ namespace pdrcmd
 
                 case Status.FAILED:
                     strtype = "S";
-                    if (fileInfo.Type == EntryType.FILE)
+                    if (fileInfo.Type == FileType.FILE)
                     {
                         string failureReason = MapFailureCategoryToString(fileInfo.FailureReason);
 
@@ -59,7 +59,7 @@ namespace pdrcmd
                 default:
                     // PENDING
                     strtype = "S";
-                    if (fileInfo.Type == EntryType.FILE)
+                    if (fileInfo.Type == FileType.FILE)
                     {
                         strtypeMsg = "Failed to upload file. (Reason: Pending)";
                     }
