@@ -234,7 +234,7 @@ namespace pdrcmd.Tests
             ws.WriteConfig(new { SourceType = "filesystem", SourcePath = Path.Combine(ws.Root, "absent"), TargetType = "s3", TargetPath = "", TargetOptions = Workspace.Target(_s3, strBucket) });
             Assert.Contains("Source path does not exist or is not accessible: " + Path.Combine(ws.Root, "absent"), ws.Run("copy"));
 
-            ws.WriteConfig(ws.FileSystemTask(_s3, "absent", ""));
+            ws.WriteConfig(new { SourceType = "s3", SourcePath = "", TargetType = "s3", TargetPath = "", SourceOptions = Workspace.Target(_s3, "absent"), TargetOptions = Workspace.Target(_s3, strBucket) });
             Assert.Contains("Bucket 'absent' on '" + _s3.Url + "' does not exist or is not accessible.", ws.Run("copy"));
             Assert.False(System.IO.File.Exists(Path.Combine(ws.Root, "pdr_tasks.db")));
         }
