@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Amazon.S3.Model;
 using Xunit;
 
 namespace pdrcmd.Tests
@@ -76,8 +75,7 @@ namespace pdrcmd.Tests
 
             ws.Run("copy");
 
-            ListObjectsV2Response response = _s3.Client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = strBucket }).GetAwaiter().GetResult();
-            Assert.Equal(["inside.txt"], response.S3Objects.Select(x => x.Key));
+            Assert.Equal(["inside.txt"], _s3.Keys(strBucket));
         }
 
         [Fact]
@@ -163,7 +161,7 @@ namespace pdrcmd.Tests
             string strShow = Workspace.Launch("--config", ws.Config, "show");
 
             Assert.Contains("Failed to verify license", strCopy);
-            Assert.Equal(1, _s3.Client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = strBucket }).GetAwaiter().GetResult().KeyCount);
+            Assert.Equal(1, _s3.Keys(strBucket).Length);
             Assert.Contains("Task: 1" + Environment.NewLine + "Config alias: fs" + Environment.NewLine + "Status: Completed successfully.", strShow);
             Assert.Contains("Target folder: target" + Environment.NewLine + "Files successfully copied: 1" + Environment.NewLine + "File copy failures: 0", strShow);
             Assert.DoesNotContain("license", strShow);
@@ -258,7 +256,7 @@ namespace pdrcmd.Tests
             });
 
             Assert.Contains("Data volume license exhausted.", strOutput);
-            Assert.Equal(1, _s3.Client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = strBucket }).GetAwaiter().GetResult().KeyCount);
+            Assert.Equal(1, _s3.Keys(strBucket).Length);
         }
     }
 }

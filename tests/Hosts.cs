@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -44,8 +45,6 @@ namespace pdrcmd.Tests
             startInfo.RedirectStandardOutput = true;
             startInfo.RedirectStandardError = true;
             _process = Process.Start(startInfo);
-            _process.OutputDataReceived += (sender, e) => { };
-            _process.ErrorDataReceived += (sender, e) => { };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
 
@@ -74,6 +73,11 @@ namespace pdrcmd.Tests
         public void Put(string bucket, string key, string content)
         {
             Client.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = key, ContentBody = content }).GetAwaiter().GetResult();
+        }
+
+        public string[] Keys(string bucket)
+        {
+            return Client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = bucket }).GetAwaiter().GetResult().S3Objects.Select(x => x.Key).ToArray();
         }
 
         public string Read(string bucket, string key)

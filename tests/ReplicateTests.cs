@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Amazon.S3.Model;
 using Xunit;
 
 namespace pdrcmd.Tests
@@ -25,11 +24,6 @@ namespace pdrcmd.Tests
             s3.Put(_source, "other/y.txt", "yank");
         }
 
-        private string[] TargetKeys()
-        {
-            return _s3.Client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = _target }).GetAwaiter().GetResult().S3Objects.Select(x => x.Key).ToArray();
-        }
-
         private object ReplicateTask(string deviceType, string hosts)
         {
             return new { Alias = "r", SourceType = "s3", SourcePath = "in", TargetType = "s3", TargetPath = "copy", SourceOptions = Workspace.Target(_s3, _source), TargetOptions = Workspace.Target(_s3, _target), NotificationSettings = new { DeviceType = deviceType, Hosts = hosts, Topic = "events" } };
@@ -42,7 +36,7 @@ namespace pdrcmd.Tests
         {
             FileSync fileSync = null;
             System.Threading.Tasks.Task<string> job = System.Threading.Tasks.Task.Run(() => ws.Run(x => fileSync = x, "--alias", "r", "replicate"));
-            bool bArrived = kafka.SendUntil(() => TargetKeys().Contains("copy/x.txt"), messages);
+            bool bArrived = kafka.SendUntil(() => _s3.Keys(_target).Contains("copy/x.txt"), messages);
             System.Threading.Thread.Sleep(1000);
             fileSync.Stop();
             string strOutput = job.GetAwaiter().GetResult();
@@ -71,7 +65,7 @@ namespace pdrcmd.Tests
             string strOutput = Replicate(ws, kafka, MinIOEvent("other/y.txt"), MinIOEvent("in/x.txt"));
 
             Assert.StartsWith("Task 1", strOutput);
-            Assert.Equal(["copy/x.txt"], TargetKeys());
+            Assert.Equal(["copy/x.txt"], _s3.Keys(_target));
             Assert.Equal("xray", _s3.Read(_target, "copy/x.txt"));
             Assert.True(System.IO.File.Exists(Path.Combine(ws.Root, "pdr_log_1.log")));
             Assert.Equal(1L, ws.Query("pdr_tasks.db", "SELECT Status FROM Tasks WHERE TaskID=1"));
@@ -87,7 +81,7 @@ namespace pdrcmd.Tests
 
             Replicate(ws, kafka, IBMCOSEvent("Object:Delete", "in/deleted.txt"), "not json", IBMCOSEvent("Object:Write", "in/x.txt"));
 
-            Assert.Equal(["copy/x.txt"], TargetKeys());
+            Assert.Equal(["copy/x.txt"], _s3.Keys(_target));
             Assert.Contains("Failed to deserialize invalid json", System.IO.File.ReadAllText(Path.Combine(ws.Root, "pdr_log_1.log")));
         }
 

@@ -32,11 +32,6 @@ namespace pdrcmd.Tests
             s3.Client.PutObjectAsync(new PutObjectRequest { BucketName = _source, Key = "in/large.bin", InputStream = new MemoryStream(_large) }).GetAwaiter().GetResult();
         }
 
-        private string[] TargetKeys()
-        {
-            return _s3.Client.ListObjectsV2Async(new ListObjectsV2Request { BucketName = _target }).GetAwaiter().GetResult().S3Objects.Select(x => x.Key).ToArray();
-        }
-
         private Workspace CopiedWorkspace(string targetPath)
         {
             Workspace ws = new Workspace();
@@ -50,7 +45,7 @@ namespace pdrcmd.Tests
         {
             using Workspace ws = CopiedWorkspace("copy");
 
-            Assert.Equal(["copy/a.txt", "copy/large.bin", "copy/sub/b.txt"], TargetKeys());
+            Assert.Equal(["copy/a.txt", "copy/large.bin", "copy/sub/b.txt"], _s3.Keys(_target));
             GetObjectMetadataResponse metadata = _s3.Client.GetObjectMetadataAsync(_target, "copy/a.txt").GetAwaiter().GetResult();
             Assert.Equal("text/plain", metadata.Headers.ContentType);
             Assert.Equal("blue", metadata.Metadata["color"]);
