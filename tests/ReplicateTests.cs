@@ -93,8 +93,9 @@ namespace pdrcmd.Tests
             Assert.Contains("Replicate command does not support file system as a source.", ws.Run("--alias", "r", "replicate"));
 
             ws.WriteConfig(new { Alias = "r", SourceType = "s3", SourcePath = "in", TargetType = "s3", TargetPath = "", SourceOptions = Workspace.Target(_s3, _source), TargetOptions = Workspace.Target(_s3, _target) });
-            Assert.Contains("Replicate command requires Notification settings in configuration file.", ws.Run("--alias", "r", "replicate"));
-            Assert.False(System.IO.File.Exists(Path.Combine(ws.Root, "pdr_log_1.log")));
+            // stops the job should it start, so that a missing refusal fails the test instead of hanging it
+            Assert.Contains("Replicate command requires Notification settings in configuration file.", ws.Run(x => System.Threading.Tasks.Task.Delay(5000).ContinueWith(_ => x.Stop()), "--alias", "r", "replicate"));
+            Assert.Empty(Directory.GetFiles(ws.Root, "pdr_log_*.log"));
         }
     }
 }

@@ -54,7 +54,7 @@ namespace pdrcmd.Tests
             GetACLResponse acl = _s3.Client.GetACLAsync(new GetACLRequest { BucketName = _target, Key = "copy/a.txt" }).GetAwaiter().GetResult();
             Assert.Contains(acl.AccessControlList.Grants, x => x.Grantee.URI == "http://acs.amazonaws.com/groups/global/AllUsers" && x.Permission == S3Permission.READ);
             _s3.AssertUploadedInTwoParts(_target, "copy/large.bin", _large);
-            Assert.NotEqual(0L, ws.Query("pdr_tasks.db", "SELECT ObjLATime FROM Tasks WHERE TaskID=1"));
+            Assert.True(ws.Query("pdr_tasks.db", "SELECT ObjLATime FROM Tasks WHERE TaskID=1") is long lastObjectTime && lastObjectTime > 0);
 
             System.Threading.Thread.Sleep(1100);
             _s3.Put(_source, "in/late.txt", "late");

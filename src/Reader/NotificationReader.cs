@@ -142,7 +142,7 @@ namespace pdrcmd
 
         override public Stream GetFileStream(File fileInfo, long startOffset, long end)
         {
-            throw new NotSupportedException();
+            throw new NotImplementedException();
         }
 
         override public LorralinS3Object GetS3Object(File fileInfo, long startOffset, long end = 0, bool isStreamRequired = false, bool isPropertiesRequired = true)
