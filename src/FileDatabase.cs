@@ -501,69 +501,72 @@ namespace pdrcmd
         /// <param name="fileList"></param>
         public void AddFiles(List<File> fileList, Boolean bUpdateStatistics = false)
         {
-            using (var sqConnection = GetConnection())
+            lock (globalStatistics)
             {
-                try
+                using (var sqConnection = GetConnection())
                 {
-                    sqConnection.Open();
-                    var sqCmd = new SqliteCommand();
-                    var sqTransaction = sqConnection.BeginTransaction();
-                    sqCmd.Connection = sqConnection;
-                    sqCmd.Transaction = sqTransaction;
                     try
                     {
-                        string sqlInsertTrans = @"INSERT INTO Files ('RelSrcPath','Type','Size','MTime','JobSeqNum','Status','Reason') VALUES (@param1, @param2, @param3, @param4, @param5, @param6, @param7)";
-                        sqCmd.CommandText = sqlInsertTrans;
-                        foreach (File fileObj in fileList)
+                        sqConnection.Open();
+                        var sqCmd = new SqliteCommand();
+                        var sqTransaction = sqConnection.BeginTransaction();
+                        sqCmd.Connection = sqConnection;
+                        sqCmd.Transaction = sqTransaction;
+                        try
                         {
-                            if (!fileObj.IsEntryExist)
+                            string sqlInsertTrans = @"INSERT INTO Files ('RelSrcPath','Type','Size','MTime','JobSeqNum','Status','Reason') VALUES (@param1, @param2, @param3, @param4, @param5, @param6, @param7)";
+                            sqCmd.CommandText = sqlInsertTrans;
+                            foreach (File fileObj in fileList)
                             {
-                                sqCmd.Parameters.Clear();
-                                sqCmd.Parameters.AddWithValue("@param1", fileObj.RelativePath);
-                                sqCmd.Parameters.AddWithValue("@param2", (int)fileObj.Type);
-                                sqCmd.Parameters.AddWithValue("@param3", fileObj.Size);
-                                sqCmd.Parameters.AddWithValue("@param4", fileObj.LastModifiedTime);
-                                sqCmd.Parameters.AddWithValue("@param5", fileObj.JobSeqNum);
-                                sqCmd.Parameters.AddWithValue("@param6", (int)fileObj.Status);
-                                sqCmd.Parameters.AddWithValue("@param7", MapFailureCategoryToString(fileObj.FailureReason));
-                                sqCmd.ExecuteNonQuery();
-                                if (bUpdateStatistics)
+                                if (!fileObj.IsEntryExist)
                                 {
-                                    globalStatistics.TotalSucceedFiles += 1;
-                                    globalStatistics.TotalSucceedBytes += fileObj.Size;
+                                    sqCmd.Parameters.Clear();
+                                    sqCmd.Parameters.AddWithValue("@param1", fileObj.RelativePath);
+                                    sqCmd.Parameters.AddWithValue("@param2", (int)fileObj.Type);
+                                    sqCmd.Parameters.AddWithValue("@param3", fileObj.Size);
+                                    sqCmd.Parameters.AddWithValue("@param4", fileObj.LastModifiedTime);
+                                    sqCmd.Parameters.AddWithValue("@param5", fileObj.JobSeqNum);
+                                    sqCmd.Parameters.AddWithValue("@param6", (int)fileObj.Status);
+                                    sqCmd.Parameters.AddWithValue("@param7", MapFailureCategoryToString(fileObj.FailureReason));
+                                    sqCmd.ExecuteNonQuery();
+                                    if (bUpdateStatistics)
+                                    {
+                                        globalStatistics.TotalSucceedFiles += 1;
+                                        globalStatistics.TotalSucceedBytes += fileObj.Size;
+                                    }
                                 }
                             }
-                        }
 
-                        if (bUpdateStatistics)
-                        {
-                            string sqlCaseStatUpdate = @"UPDATE Statistics SET SucceedFiles=@param1, FailedFiles=@param2, SucceedBytes=@param3 WHERE ID=@param4";
-                            sqCmd.CommandText = sqlCaseStatUpdate;
-                            sqCmd.Parameters.Clear();
-                            sqCmd.Parameters.AddWithValue("@param1", globalStatistics.TotalSucceedFiles);
-                            sqCmd.Parameters.AddWithValue("@param2", globalStatistics.TotalFailedFiles);
-                            sqCmd.Parameters.AddWithValue("@param3", globalStatistics.TotalSucceedBytes);
-                            sqCmd.Parameters.AddWithValue("@param4", globalStatistics.ID);
-                            sqCmd.ExecuteNonQuery(); 
-                        }
+                            if (bUpdateStatistics)
+                            {
+                                string sqlCaseStatUpdate = @"UPDATE Statistics SET SucceedFiles=@param1, FailedFiles=@param2, SucceedBytes=@param3 WHERE ID=@param4";
+                                sqCmd.CommandText = sqlCaseStatUpdate;
+                                sqCmd.Parameters.Clear();
+                                sqCmd.Parameters.AddWithValue("@param1", globalStatistics.TotalSucceedFiles);
+                                sqCmd.Parameters.AddWithValue("@param2", globalStatistics.TotalFailedFiles);
+                                sqCmd.Parameters.AddWithValue("@param3", globalStatistics.TotalSucceedBytes);
+                                sqCmd.Parameters.AddWithValue("@param4", globalStatistics.ID);
+                                sqCmd.ExecuteNonQuery(); 
+                            }
                         
-                        sqTransaction.Commit();
+                            sqTransaction.Commit();
+                        }
+                        catch (Exception ex)
+                        {
+                            sqTransaction.Rollback();
+                            _logger.LogError("Failed to add files to database (AddFiles): " + ex.Message);
+                            ReportDatabaseFailure();
+                        }
+                        finally
+                        {
+                            sqConnection.Close();
+                        }
                     }
                     catch (Exception ex)
                     {
-                        sqTransaction.Rollback();
                         _logger.LogError("Failed to add files to database (AddFiles): " + ex.Message);
                         ReportDatabaseFailure();
                     }
-                    finally
-                    {
-                        sqConnection.Close();
-                    }
-                }
-                catch (Exception ex)
-                {
-                    _logger.LogError("Failed to add files to database (AddFiles): " + ex.Message);
-                    ReportDatabaseFailure();
                 }
             }
         }

@@ -225,6 +225,11 @@ namespace pdrcmd
                         {
                             task.LastObjectTime = _sqliteQuery.GetInt64(5);
                         }
+
+                        if (!_sqliteQuery.IsDBNull(6))
+                        {
+                            task.TotalSucceedBytes = _sqliteQuery.GetInt64(6);
+                        }
                     }
 
                     sqliteConnection.Close();

@@ -294,10 +294,10 @@ namespace pdrcmd
             byte[] hash;
             using (var md5 = MD5.Create())
             {
-                inputStream.Position = 0;
+                inputStream.Position = startOffset;
 
-                hash = md5.ComputeHash(inputStream);
-                inputStream.Position = 0;
+                hash = md5.ComputeHash(new BinaryReader(inputStream).ReadBytes((int)partSize));
+                inputStream.Position = startOffset;
             }
             return hash;
         }

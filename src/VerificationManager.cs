@@ -260,10 +260,10 @@ namespace pdrcmd
             }
             catch (Exception ex)
             {
-                _verifyStatisticsManager.IncreaseFailedFile();
-
+                //A failed hash is counted where it is caught, before it is rethrown as srcdestnullexception
                 if (string.Compare(ex.Message.ToLower(), "srcdestnullexception") != 0)
                 {
+                    _verifyStatisticsManager.IncreaseFailedFile();
                     _logger.LogError(fileRef.RelativePath + " - Failed to execute verification (ExecuteVerification): " + ex.Message);
                 }
             }

@@ -95,6 +95,27 @@ namespace pdrcmd.Tests
         }
 
         [Fact]
+        public void RetryCancelledAfterFailuresKeepsTheFolderItDidNotFinish()
+        {
+            using Workspace ws = new Workspace();
+            string strBucket = _s3.NewBucket();
+            ws.WriteFile("a.txt", "alpha");
+            System.IO.File.WriteAllText(ws.Config, System.Text.Json.JsonSerializer.Serialize(new { settings = new { Threads = 4, MaxErrors = 1 }, tasks = new[] { ws.FileSystemTask(_s3, strBucket, "target") } }));
+            ws.Run("copy");
+            // a folder that copy could not read, now holding more unreadable links than the job may fail
+            Directory.CreateDirectory(Path.Combine(ws.Source, "d"));
+            for (int i = 0; i < 500; i++)
+            {
+                System.IO.File.CreateSymbolicLink(Path.Combine(ws.Source, "d", "link" + i), Path.Combine(ws.Root, "missing"));
+            }
+            ws.Query("pdr_files_1.db", "INSERT INTO Files VALUES ('d', 1, 0, 0, 0, 0, 'Read')");
+
+            ws.Run("retry");
+
+            Assert.Equal(1L, ws.Query("pdr_files_1.db", "SELECT COUNT(*) FROM Files WHERE RelSrcPath='d' AND Type=1 AND Status=0"));
+        }
+
+        [Fact]
         public void VerifyCountsMatchedDifferingAndMissingAndUpdateRecordsMatches()
         {
             using Workspace ws = new Workspace();

@@ -34,8 +34,17 @@ namespace pdrcmd.Tests
         /// </summary>
         private string Replicate(Workspace ws, MockKafka kafka, params string[] messages)
         {
+            return Replicate(ws, kafka, 0, messages);
+        }
+
+        /// <summary>
+        /// As above, with a first event sent only the given time after replicate started
+        /// </summary>
+        private string Replicate(Workspace ws, MockKafka kafka, int firstSendDelayMs, params string[] messages)
+        {
             FileSync fileSync = null;
             System.Threading.Tasks.Task<string> job = System.Threading.Tasks.Task.Run(() => ws.Run(x => fileSync = x, "--alias", "r", "replicate"));
+            System.Threading.Thread.Sleep(firstSendDelayMs);
             bool bArrived = kafka.SendUntil(() => _s3.Keys(_target).Contains("copy/x.txt"), messages);
             System.Threading.Thread.Sleep(1000);
             fileSync.Stop();
@@ -83,6 +92,33 @@ namespace pdrcmd.Tests
 
             Assert.Equal(["copy/x.txt"], _s3.Keys(_target));
             Assert.Contains("Failed to deserialize invalid json", System.IO.File.ReadAllText(Path.Combine(ws.Root, "pdr_log_1.log")));
+        }
+
+        [Fact]
+        public void ReplicateKeepsPollingWhenItStartsBeforeTheTopicExists()
+        {
+            using MockKafka kafka = new MockKafka();
+            using Workspace ws = new Workspace();
+            ws.WriteConfig(ReplicateTask("minio", kafka.Hosts));
+
+            Replicate(ws, kafka, 5000, MinIOEvent("in/x.txt"));
+
+            Assert.Equal(["copy/x.txt"], _s3.Keys(_target));
+        }
+
+        [Fact]
+        public void ReplicateCancelledAfterFailuresKeepsTheNotificationsItDidNotQueue()
+        {
+            using MockKafka kafka = new MockKafka();
+            using Workspace ws = new Workspace();
+            System.IO.File.WriteAllText(ws.Config, System.Text.Json.JsonSerializer.Serialize(new { settings = new { Threads = 4, MaxErrors = 1 }, tasks = new[] { ReplicateTask("minio", kafka.Hosts) } }));
+            // notifications of objects that are not in the source, stored by an earlier run
+            ws.Query("pdr_journal_1.db", "CREATE TABLE Notifications (ObjPath TEXT, BucketName TEXT, ETag TEXT, Size NUMERIC, MTime NUMERIC, EventType INTEGER)");
+            ws.Query("pdr_journal_1.db", "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i+1 FROM n WHERE i<300) INSERT INTO Notifications SELECT 'in/missing' || i || '.txt', '" + _source + "', '0f', 4, 638000000000000000 + i, 1 FROM n");
+
+            ws.Run("--alias", "r", "replicate");
+
+            Assert.NotEqual(0L, ws.Query("pdr_journal_1.db", "SELECT COUNT(*) FROM Notifications"));
         }
 
         [Fact]

@@ -79,6 +79,32 @@ namespace pdrcmd.Tests
             Assert.Contains("* Files successfully copied: 3" + Environment.NewLine + "* File copy failures: 0", strOutput);
             Assert.Equal("beta", _s3.Read(_target, "retry/sub/b.txt"));
             Assert.Equal(1L, ws.Query("pdr_tasks.db", "SELECT Status FROM Tasks WHERE TaskID=1"));
+
+            // An object that failed to upload and is gone from the source now: its own row turns to a read failure
+            ws.Query("pdr_files_1.db", "UPDATE Files SET Status=0, Reason='Write' WHERE RelSrcPath='a.txt'");
+            ws.Query("pdr_files_1.db", "UPDATE Statistics SET SucceedFiles=2, FailedFiles=1");
+            _s3.Client.DeleteObjectAsync(_source, "in/a.txt").GetAwaiter().GetResult();
+
+            Assert.Contains("* Files successfully copied: 2" + Environment.NewLine + "* File copy failures: 1" + Environment.NewLine, ws.Run("retry"));
+            Assert.Equal("Read", ws.Query("pdr_files_1.db", "SELECT Reason FROM Files WHERE RelSrcPath='a.txt'"));
+        }
+
+        [Fact]
+        public void RetryReadsMoreFailedObjectsThanItHasConnections()
+        {
+            using Workspace ws = new Workspace();
+            for (int i = 0; i < 40; i++)
+            {
+                _s3.Put(_source, "many/" + i + ".txt", "many");
+            }
+            // one upload thread gives 26 connections a server; a request waiting for one gives up after 2 s
+            object sourceOptions = new { ServerURL = _s3.Url, PathStyle = true, AccessKey = "test", SecretKey = "test", BucketName = _source, Timeout = 2, MaxErrorRetry = 1 };
+            System.IO.File.WriteAllText(ws.Config, System.Text.Json.JsonSerializer.Serialize(new { settings = new { Threads = 1 }, tasks = new[] { new { Alias = "many", SourceType = "s3", SourcePath = "many", TargetType = "s3", TargetPath = "", SourceOptions = sourceOptions, TargetOptions = Workspace.Target(_s3, _target) } } }));
+            ws.Run("copy");
+            ws.Query("pdr_files_1.db", "UPDATE Files SET Status=0, Reason='Read'");
+            ws.Query("pdr_files_1.db", "UPDATE Statistics SET SucceedFiles=0, FailedFiles=40, SucceedBytes=0");
+
+            Assert.Contains("* Files successfully copied: 40" + Environment.NewLine + "* File copy failures: 0", ws.Run("retry"));
         }
 
         [Fact]
@@ -93,6 +119,10 @@ namespace pdrcmd.Tests
             Assert.Contains("Objects successfully matched: 1 (6 MByte)", strOutput);
             Assert.Contains("Objects differ: 1 (4 Byte)", strOutput);
             Assert.Contains("Objects missing: 1 (5 Byte)", strOutput);
+
+            // A target object archived in parts cannot be read for its hash: one failure, counted once
+            new Amazon.S3.Transfer.TransferUtility(_s3.Client, new Amazon.S3.Transfer.TransferUtilityConfig { MinSizeBeforePartUpload = 5 * 1024 * 1024 }).Upload(new Amazon.S3.Transfer.TransferUtilityUploadRequest { BucketName = _target, Key = "verify/large.bin", InputStream = new MemoryStream(_large), PartSize = 5 * 1024 * 1024, StorageClass = S3StorageClass.Glacier });
+            Assert.Contains("Object failures: 1" + Environment.NewLine, ws.Run("verify"));
         }
     }
 }

@@ -129,11 +129,14 @@ namespace pdrcmd
                                 GetFileStructure(directory);
                             }
 
-                            //Directory is succeeded
-                            _statisticsManager.IncreaseSucceedDirCount();
+                            //Directory is succeeded, unless its enumeration was stopped before the end
+                            if (!NeedToStopEnumeration())
+                            {
+                                _statisticsManager.IncreaseSucceedDirCount();
 
-                            //Remove from failed directory in db
-                            _fileDatabase.RemoveFile(objKeyFile.RelativePath);
+                                //Remove from failed directory in db
+                                _fileDatabase.RemoveFile(objKeyFile.RelativePath);
+                            }
                         }
                         catch (Exception e)
                         {
@@ -181,13 +184,16 @@ namespace pdrcmd
                     GetFileStructure(directory);
                 }
 
-                //Directory is succeeded
-                _statisticsManager.IncreaseSucceedDirCount();
-
-                if (_failedDirectoryList.Any(x => x.RelativePath == Path.GetRelativePath(_task.SrcPath, directoryPath)))
+                //Directory is succeeded, unless its enumeration was stopped before the end
+                if (!NeedToStopEnumeration())
                 {
-                    //Remove from failed directory in db
-                    _fileDatabase.RemoveFile(Path.GetRelativePath(_task.SrcPath, directoryPath));
+                    _statisticsManager.IncreaseSucceedDirCount();
+
+                    if (_failedDirectoryList.Any(x => x.RelativePath == Path.GetRelativePath(_task.SrcPath, directoryPath)))
+                    {
+                        //Remove from failed directory in db
+                        _fileDatabase.RemoveFile(Path.GetRelativePath(_task.SrcPath, directoryPath));
+                    }
                 }
             }
             catch (Exception e)

@@ -63,9 +63,9 @@ namespace pdrcmd
 
                 while (!bNeedToStopPollNotifications)
                 {
-                    var consumeResult = consumer.Consume(500);
                     try
                     {
+                        var consumeResult = consumer.Consume(500);
                         if (consumeResult != null)
                         {
                             bool IsValidNotification = true;
@@ -168,26 +168,26 @@ namespace pdrcmd
                                 _logger.LogError("Unknown device type returned(StartPollNotifications).");
                             }
                         }
+
+                        if ((DateTime.Now - firstReceivedTime).TotalMilliseconds >= TIME_IN_MS_TO_INSERT
+                            || notificationList.Count >= COUNT_TO_INSERT
+                            || consumeResult == null) //server-down case
+                        {
+                            if (notificationList.Count > 0)
+                            {
+                                _notificationDatabase.AddNotifications(notificationList);
+                                notificationList.Clear();
+                                if (lastConsumeResult != null)
+                                {
+                                    consumer.StoreOffset(lastConsumeResult);
+                                    lastConsumeResult = null;
+                                }
+                            }
+                        }
                     }
                     catch (Exception e)
                     {
                         _logger.LogError("Something goes wrong while polling notification from server (StartPollNotifications): " + e.Message);
-                    }
-
-                    if ((DateTime.Now - firstReceivedTime).TotalMilliseconds >= TIME_IN_MS_TO_INSERT
-                        || notificationList.Count >= COUNT_TO_INSERT
-                        || consumeResult == null) //server-down case
-                    {
-                        if (notificationList.Count > 0)
-                        {
-                            _notificationDatabase.AddNotifications(notificationList);
-                            notificationList.Clear();
-                            if (lastConsumeResult != null)
-                            {
-                                consumer.StoreOffset(lastConsumeResult);
-                                lastConsumeResult = null;
-                            }
-                        }
                     }
                 }
             }

@@ -79,12 +79,16 @@ namespace pdrcmd
 
                 if (notificationList.Count != 0)
                 {
+                    //Notifications that were queued or passed over; the others stay in the database for the next run
+                    List<NotificationDetail> handledList = new List<NotificationDetail>();
+
                     foreach (var notification in notificationList)
                     {
                         try
                         {
                             if (!NeedToStopEnumeration())
                             {
+                                bool bQueued = true;
                                 File fileInfo = new File();
                                 fileInfo.RelativePath = utility.GetS3CompatibleRelativePath(_task.SrcPath, notification.ObjectKey);
                                 fileInfo.Size = notification.ObjectLength;
@@ -101,7 +105,7 @@ namespace pdrcmd
 
                                 if (!string.IsNullOrEmpty(fileInfo.RelativePath))
                                 {
-                                    while (!_srcReaderHelper.PushFile(fileInfo))
+                                    while (!(bQueued = _srcReaderHelper.PushFile(fileInfo)))
                                     {
                                         if (NeedToStopEnumeration())
                                         {
@@ -109,6 +113,11 @@ namespace pdrcmd
                                         }
                                         _srcReaderHelper.CanQueueFileObj(500);
                                     }
+                                }
+
+                                if (bQueued)
+                                {
+                                    handledList.Add(notification);
                                 }
                             }
                             else
@@ -118,11 +127,12 @@ namespace pdrcmd
                         }
                         catch (Exception e)
                         {
+                            handledList.Add(notification);
                             _logger.LogError(_task.SrcBucketName + " - Failed to get notification (GetNotifications): " + e.Message);
                         }
                     }
 
-                    _notificationDatabase.DeleteNotifications(notificationList);
+                    _notificationDatabase.DeleteNotifications(handledList);
                 }
             }
             while (!NeedToStopEnumeration());

@@ -688,7 +688,6 @@ namespace pdrcmd
                                             {
                                                 BucketName = _task.DestBucketName,
                                                 Key = strAbsoluteDestPath,
-                                                ContentMD5 = Convert.ToBase64String(_utility.ConvertHexStringToByteArray(metaObj.ETag.Trim('"'))),
                                                 Retention = s3Obj.retention
                                             };
 
@@ -1077,9 +1076,6 @@ namespace pdrcmd
                                                 Key = fiInfo.Key,
                                                 Retention = fiInfo.ObjectLockRetention
                                             };
-
-                                            string contentMD5 = metaObj.ETag.Trim('"').Split('-')[0];
-                                            putObjRetentionRequest.ContentMD5 = Convert.ToBase64String(_utility.ConvertHexStringToByteArray(contentMD5));
 
                                             if (GetPutObjectRetentionAsync(putObjRetentionRequest).GetAwaiter().GetResult().HttpStatusCode == StatusCode.OK)
                                             {

@@ -182,7 +182,7 @@ namespace pdrcmd
                             BucketName = _task.SrcBucketName,
                             Key = absFilePath
                         };
-                        var response = GetObjectAsync(request).GetAwaiter().GetResult();
+                        using var response = GetObjectAsync(request).GetAwaiter().GetResult();
                         File item = new();
                         if (!string.IsNullOrEmpty(_task.SrcPath))
                         {
@@ -211,7 +211,11 @@ namespace pdrcmd
                     {
                         File item = new()
                         {
-                            RelativePath = Path.GetRelativePath(_task.SrcPath, file.RelativePath),
+                            RelativePath = file.RelativePath,
+                            Size = file.Size,
+                            LastModifiedTime = file.LastModifiedTime,
+                            IsEntryExist = file.IsEntryExist,
+                            IsPrevPendingFile = file.IsPrevPendingFile,
                             Status = Status.FAILED,
                             Type = FileType.FILE,
                             JobSeqNum = _task.TaskCurSeqNum,
