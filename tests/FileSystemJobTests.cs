@@ -100,7 +100,7 @@ namespace pdrcmd.Tests
             using Workspace ws = new Workspace();
             string strBucket = _s3.NewBucket();
             ws.WriteFile("a.txt", "alpha");
-            System.IO.File.WriteAllText(ws.Config, System.Text.Json.JsonSerializer.Serialize(new { settings = new { Threads = 4, MaxErrors = 1 }, tasks = new[] { ws.FileSystemTask(_s3, strBucket, "target") } }));
+            ws.WriteConfigWithSettings(new { Threads = 4, MaxErrors = 1 }, ws.FileSystemTask(_s3, strBucket, "target"));
             ws.Run("copy");
             // a folder that copy could not read, now holding more unreadable links than the job may fail
             Directory.CreateDirectory(Path.Combine(ws.Source, "d"));

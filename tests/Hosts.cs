@@ -129,7 +129,12 @@ namespace pdrcmd.Tests
 
         public void WriteConfig(params object[] tasks)
         {
-            System.IO.File.WriteAllText(Config, JsonSerializer.Serialize(new { settings = new { Threads = 4 }, tasks }));
+            WriteConfigWithSettings(new { Threads = 4 }, tasks);
+        }
+
+        public void WriteConfigWithSettings(object settings, params object[] tasks)
+        {
+            System.IO.File.WriteAllText(Config, JsonSerializer.Serialize(new { settings, tasks }));
         }
 
         public static object Target(MotoServer s3, string bucket, long mpuPartSizeMB = 0)

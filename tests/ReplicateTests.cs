@@ -111,7 +111,7 @@ namespace pdrcmd.Tests
         {
             using MockKafka kafka = new MockKafka();
             using Workspace ws = new Workspace();
-            System.IO.File.WriteAllText(ws.Config, System.Text.Json.JsonSerializer.Serialize(new { settings = new { Threads = 4, MaxErrors = 1 }, tasks = new[] { ReplicateTask("minio", kafka.Hosts) } }));
+            ws.WriteConfigWithSettings(new { Threads = 4, MaxErrors = 1 }, ReplicateTask("minio", kafka.Hosts));
             // notifications of objects that are not in the source, stored by an earlier run
             ws.Query("pdr_journal_1.db", "CREATE TABLE Notifications (ObjPath TEXT, BucketName TEXT, ETag TEXT, Size NUMERIC, MTime NUMERIC, EventType INTEGER)");
             ws.Query("pdr_journal_1.db", "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i+1 FROM n WHERE i<300) INSERT INTO Notifications SELECT 'in/missing' || i || '.txt', '" + _source + "', '0f', 4, 638000000000000000 + i, 1 FROM n");

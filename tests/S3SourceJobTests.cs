@@ -99,7 +99,7 @@ namespace pdrcmd.Tests
             }
             // one upload thread gives 26 connections a server; a request waiting for one gives up after 2 s
             object sourceOptions = new { ServerURL = _s3.Url, PathStyle = true, AccessKey = "test", SecretKey = "test", BucketName = _source, Timeout = 2, MaxErrorRetry = 1 };
-            System.IO.File.WriteAllText(ws.Config, System.Text.Json.JsonSerializer.Serialize(new { settings = new { Threads = 1 }, tasks = new[] { new { Alias = "many", SourceType = "s3", SourcePath = "many", TargetType = "s3", TargetPath = "", SourceOptions = sourceOptions, TargetOptions = Workspace.Target(_s3, _target) } } }));
+            ws.WriteConfigWithSettings(new { Threads = 1 }, new { Alias = "many", SourceType = "s3", SourcePath = "many", TargetType = "s3", TargetPath = "", SourceOptions = sourceOptions, TargetOptions = Workspace.Target(_s3, _target) });
             ws.Run("copy");
             ws.Query("pdr_files_1.db", "UPDATE Files SET Status=0, Reason='Read'");
             ws.Query("pdr_files_1.db", "UPDATE Statistics SET SucceedFiles=0, FailedFiles=40, SucceedBytes=0");
