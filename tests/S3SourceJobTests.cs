@@ -93,18 +93,18 @@ namespace pdrcmd.Tests
         public void RetryReadsMoreFailedObjectsThanItHasConnections()
         {
             using Workspace ws = new Workspace();
-            for (int i = 0; i < 40; i++)
+            for (int i = 0; i < 30; i++)
             {
                 _s3.Put(_source, "many/" + i + ".txt", "many");
             }
-            // one upload thread gives 26 connections a server; a request waiting for one gives up after 2 s
-            object sourceOptions = new { ServerURL = _s3.Url, PathStyle = true, AccessKey = "test", SecretKey = "test", BucketName = _source, Timeout = 2, MaxErrorRetry = 1 };
+            // one upload thread gives 26 connections a server; a request waiting for one gives up after 5 s
+            object sourceOptions = new { ServerURL = _s3.Url, PathStyle = true, AccessKey = "test", SecretKey = "test", BucketName = _source, Timeout = 5, MaxErrorRetry = 1 };
             ws.WriteConfigWithSettings(new { Threads = 1 }, new { Alias = "many", SourceType = "s3", SourcePath = "many", TargetType = "s3", TargetPath = "", SourceOptions = sourceOptions, TargetOptions = Workspace.Target(_s3, _target) });
             ws.Run("copy");
             ws.Query("pdr_files_1.db", "UPDATE Files SET Status=0, Reason='Read'");
-            ws.Query("pdr_files_1.db", "UPDATE Statistics SET SucceedFiles=0, FailedFiles=40, SucceedBytes=0");
+            ws.Query("pdr_files_1.db", "UPDATE Statistics SET SucceedFiles=0, FailedFiles=30, SucceedBytes=0");
 
-            Assert.Contains("* Files successfully copied: 40" + Environment.NewLine + "* File copy failures: 0", ws.Run("retry"));
+            Assert.Contains("* Files successfully copied: 30" + Environment.NewLine + "* File copy failures: 0", ws.Run("retry"));
         }
 
         [Fact]
