@@ -123,7 +123,7 @@ namespace pdrcmd
         public string DataVolume { get; set; }
     }
 
-    public class LorralinS3Object
+    public class SourceObject
     {
         public System.IO.Stream stream { get; set; }
         public string contentType { get; set; }

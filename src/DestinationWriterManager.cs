@@ -329,7 +329,7 @@ namespace pdrcmd
 
                     InitiateMultipartUploadResponse initiateMultiPartUploadResponse = new InitiateMultipartUploadResponse();
                     string strAbsoluteDestPath = string.Empty;
-                    LorralinS3Object tmpLorralinS3Obj = new LorralinS3Object();
+                    SourceObject tmpSourceObj = new SourceObject();
 
                     try
                     {
@@ -343,29 +343,29 @@ namespace pdrcmd
 
                         if (_fsSrcReader.IsS3Source())
                         {
-                            tmpLorralinS3Obj = _fsSrcReader.GetS3Object(fileObj, 0, 0, false, true);
+                            tmpSourceObj = _fsSrcReader.GetS3Object(fileObj, 0, 0, false, true);
 
-                            if (tmpLorralinS3Obj != null)
+                            if (tmpSourceObj != null)
                             {
                                 // Metadata
-                                if (_task.MetadataRequired && tmpLorralinS3Obj.metadata != null && tmpLorralinS3Obj.metadata.Count > 0)
+                                if (_task.MetadataRequired && tmpSourceObj.metadata != null && tmpSourceObj.metadata.Count > 0)
                                 {
-                                    foreach (string item in tmpLorralinS3Obj.metadata.Keys)
+                                    foreach (string item in tmpSourceObj.metadata.Keys)
                                     {
-                                        initiateMultiPartUploadRequest.Metadata.Add(item, tmpLorralinS3Obj.metadata[item]);
+                                        initiateMultiPartUploadRequest.Metadata.Add(item, tmpSourceObj.metadata[item]);
                                     }
                                 }
 
                                 // ACL
-                                if (_task.ACLRequired && tmpLorralinS3Obj.accessControlList != null && tmpLorralinS3Obj.accessControlList.Grants.Count > 0)
+                                if (_task.ACLRequired && tmpSourceObj.accessControlList != null && tmpSourceObj.accessControlList.Grants.Count > 0)
                                 {
-                                    initiateMultiPartUploadRequest.Grants = tmpLorralinS3Obj.accessControlList.Grants;
+                                    initiateMultiPartUploadRequest.Grants = tmpSourceObj.accessControlList.Grants;
                                 }
 
                                 // Tags
-                                if (_task.TagsRequired && tmpLorralinS3Obj.tagList != null && tmpLorralinS3Obj.tagList.Count > 0)
+                                if (_task.TagsRequired && tmpSourceObj.tagList != null && tmpSourceObj.tagList.Count > 0)
                                 {
-                                    initiateMultiPartUploadRequest.TagSet = tmpLorralinS3Obj.tagList;
+                                    initiateMultiPartUploadRequest.TagSet = tmpSourceObj.tagList;
                                 }
 
                                 bSucceeded = true;
@@ -377,13 +377,13 @@ namespace pdrcmd
                         }
 
                         // Mime type
-                        if (_task.SrcSysType == SystemType.FILE_SYSTEM || tmpLorralinS3Obj.contentType == null)
+                        if (_task.SrcSysType == SystemType.FILE_SYSTEM || tmpSourceObj.contentType == null)
                         {
                             initiateMultiPartUploadRequest.Headers.ContentType = "application/octet-stream";
                         }
                         else
                         {
-                            initiateMultiPartUploadRequest.Headers.ContentType = tmpLorralinS3Obj.contentType;
+                            initiateMultiPartUploadRequest.Headers.ContentType = tmpSourceObj.contentType;
                         }
 
                         if (bSucceeded)
@@ -436,7 +436,7 @@ namespace pdrcmd
                                 fileUploadInfo.FilePosition = filePosition;
                                 fileUploadInfo.FileStream = null;
                                 fileUploadInfo.FileUploadWatcher = fileUploadWatcher;
-                                fileUploadInfo.ObjectLockRetention = tmpLorralinS3Obj.retention;
+                                fileUploadInfo.ObjectLockRetention = tmpSourceObj.retention;
 
                                 while (true)
                                 {
@@ -491,7 +491,7 @@ namespace pdrcmd
             File fileInfo = (File)_fileInfo;
             try
             {
-                LorralinS3Object s3Obj = new LorralinS3Object();
+                SourceObject s3Obj = new SourceObject();
 
                 PutObjectRequest putObjRequest = new PutObjectRequest();
                 PutObjectResponse putObjResponse = null;
@@ -829,7 +829,7 @@ namespace pdrcmd
             UploadPartResponse response = new UploadPartResponse();
             response.HttpStatusCode = StatusCode.NotImplemented;
 
-            LorralinS3Object s3Obj = new LorralinS3Object();
+            SourceObject s3Obj = new SourceObject();
 
             UploadPartRequest mpuRequest = new UploadPartRequest();
             mpuRequest.BucketName = _task.DestBucketName;

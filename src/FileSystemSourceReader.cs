@@ -400,7 +400,7 @@ namespace pdrcmd
         /// <param name="isPropertiesRequired">The indicator if S3 object properties is needed or not</param>
         /// <returns></returns>
         /// <exception cref="NotSupportedException"></exception>
-        public override LorralinS3Object GetS3Object(File fileInfo, long startOffset, long end = 0, bool isStreamRequired = false, bool isPropertiesRequired = true)
+        public override SourceObject GetS3Object(File fileInfo, long startOffset, long end = 0, bool isStreamRequired = false, bool isPropertiesRequired = true)
         {
             throw new NotSupportedException();
         }

@@ -155,9 +155,9 @@ namespace pdrcmd
             throw new NotImplementedException();
         }
 
-        override public LorralinS3Object GetS3Object(File fileInfo, long startOffset, long end = 0, bool isStreamRequired = false, bool isPropertiesRequired = true)
+        override public SourceObject GetS3Object(File fileInfo, long startOffset, long end = 0, bool isStreamRequired = false, bool isPropertiesRequired = true)
         {
-            LorralinS3Object lorralinS3Object = new LorralinS3Object();
+            SourceObject sourceObject = new SourceObject();
             bool success = true;
             string objectKeyName = string.Empty;
 
@@ -182,11 +182,11 @@ namespace pdrcmd
 
                         if (end != 0)
                         {
-                           lorralinS3Object.stream = new CustomPartialWrapperStream(response.ResponseStream, end - startOffset);
+                           sourceObject.stream = new CustomPartialWrapperStream(response.ResponseStream, end - startOffset);
                         }
                         else
                         {
-                           lorralinS3Object.stream = new CustomPartialWrapperStream(response.ResponseStream, fileInfo.Size);
+                           sourceObject.stream = new CustomPartialWrapperStream(response.ResponseStream, fileInfo.Size);
                         }
                     }
                     catch (Exception e)
@@ -201,11 +201,11 @@ namespace pdrcmd
                     var objProperties = _objectPropertiesHelper.GetObjectProperties(_task.SrcBucketName, objectKeyName, amazonS3Client);
                     if (!objProperties.HasError)
                     {
-                        lorralinS3Object.contentType = objProperties.ContentType;
-                        lorralinS3Object.metadata = objProperties.Metadata;
-                        lorralinS3Object.accessControlList = objProperties.ACL;
-                        lorralinS3Object.tagList = objProperties.Tags;
-                        lorralinS3Object.retention = objProperties.Retention;
+                        sourceObject.contentType = objProperties.ContentType;
+                        sourceObject.metadata = objProperties.Metadata;
+                        sourceObject.accessControlList = objProperties.ACL;
+                        sourceObject.tagList = objProperties.Tags;
+                        sourceObject.retention = objProperties.Retention;
                     }
                     else
                     {
@@ -216,16 +216,16 @@ namespace pdrcmd
             }
             catch (Exception e)
             {
-                lorralinS3Object = null;
+                sourceObject = null;
                 _logger.LogError(fileInfo.RelativePath + " - Failed to read object (GetS3Object): " + e.Message);
             }
 
             if (!success)
             {
-                lorralinS3Object = null;
+                sourceObject = null;
             }
             
-            return lorralinS3Object;
+            return sourceObject;
         }
 
         private async Task<GetObjectResponse> GetObjectAsync(GetObjectRequest request)

@@ -274,10 +274,10 @@ namespace pdrcmd
             enumThread.Join();
         }
 
-        public override LorralinS3Object GetS3Object(File fileInfo, long startOffset, long end = 0,
+        public override SourceObject GetS3Object(File fileInfo, long startOffset, long end = 0,
             Boolean isStreamRequired = false, Boolean isPropertiesRequired = true)
         {
-            LorralinS3Object item = new LorralinS3Object();
+            SourceObject item = new SourceObject();
             Boolean isSuccess = true;
             string? key = string.Empty;
 
@@ -358,7 +358,7 @@ namespace pdrcmd
         public abstract void StartEnumeration();
         public abstract void StopEnumeration(Boolean NeedToStopEnumeration = false);
         public abstract Stream GetFileStream(File fileInfo, long startOffset, long end = 0);
-        public abstract LorralinS3Object GetS3Object(File fileInfo, long startOffset, long end = 0,
+        public abstract SourceObject GetS3Object(File fileInfo, long startOffset, long end = 0,
             Boolean isStreamRequired = false, Boolean isPropertiesRequired = true);
         public abstract long GetLastObjectTime();
         public abstract void Wait();
