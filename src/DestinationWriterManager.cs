@@ -973,7 +973,7 @@ namespace pdrcmd
                 // Not all upload responses are in HttpStatusCode.OK
                 if (fiInfo.FileUploadWatcher.uploadResponsesListCB.Any(res => res.HttpStatusCode != StatusCode.OK))
                 {
-                    AbortMultipartUploadRequest acmur = new AbortMultipartUploadRequest()
+                    AbortMultipartUploadRequest abortMPURequest = new AbortMultipartUploadRequest()
                     {
                         BucketName = _task.DestBucketName,
                         Key = fiInfo.Key,
@@ -985,7 +985,7 @@ namespace pdrcmd
                     bool bErrorOccured = false;
                     try
                     {
-                        aMPUResp = GetAbortMultiPartAsync(acmur).GetAwaiter().GetResult();
+                        aMPUResp = GetAbortMultiPartAsync(abortMPURequest).GetAwaiter().GetResult();
                     }
                     catch (AmazonS3Exception awsEx)
                     {

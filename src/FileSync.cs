@@ -821,7 +821,7 @@ namespace pdrcmd
 
             if (bRet)
             {
-                bool bImplemenmt = false;
+                bool bTaskExists = false;
                 int taskID = 0;
 
                 if (_consoleArguments.TaskID != 0)
@@ -830,7 +830,7 @@ namespace pdrcmd
                     List<Task> dbTasks = taskDbManager.GetAllTasks();
                     if (dbTasks.Exists(x => x.TaskID == _consoleArguments.TaskID))
                     {
-                        bImplemenmt = true;
+                        bTaskExists = true;
                         taskID = _consoleArguments.TaskID;
                     }
                     else
@@ -842,14 +842,14 @@ namespace pdrcmd
                 {
                     taskID = GetTaskIDFromTaskName(_consoleArguments.TaskName);
                     if (taskID != 0)
-                    { bImplemenmt = true; }
+                    { bTaskExists = true; }
                     else
                     {
                         Console.WriteLine("Task config alias '{0}' does not exist.", _consoleArguments.TaskName);
                     }
                 }
 
-                if (bImplemenmt)
+                if (bTaskExists)
                 {
                     TaskDatabase taskDbManager = new TaskDatabase(_configurationManager.settings);
                     if (taskDbManager.RemoveTask(taskID))
@@ -1319,13 +1319,13 @@ namespace pdrcmd
                 UploadId = upload.UploadId
             };
 
-            Amazon.S3.Model.AbortMultipartUploadResponse abortMultipartRespone = new Amazon.S3.Model.AbortMultipartUploadResponse();
+            Amazon.S3.Model.AbortMultipartUploadResponse abortMultipartResponse = new Amazon.S3.Model.AbortMultipartUploadResponse();
             try
             {
-                abortMultipartRespone = GetAbortMultiPartAsync(client, abortMultipartRequest).GetAwaiter().GetResult();
-                if (abortMultipartRespone.HttpStatusCode != HttpStatusCode.NoContent)
+                abortMultipartResponse = GetAbortMultiPartAsync(client, abortMultipartRequest).GetAwaiter().GetResult();
+                if (abortMultipartResponse.HttpStatusCode != HttpStatusCode.NoContent)
                 {
-                    logger.LogError(string.Format(upload.Key + " - Failed to abort multipart upload (AbortMultipartUpload): {0}", abortMultipartRespone.HttpStatusCode.ToString()));
+                    logger.LogError(string.Format(upload.Key + " - Failed to abort multipart upload (AbortMultipartUpload): {0}", abortMultipartResponse.HttpStatusCode.ToString()));
                 }
             }
             catch (Exception ex)
@@ -1415,10 +1415,10 @@ namespace pdrcmd
                 taskConfig.SrcPath = dbTask.SrcPath;
             }
             taskConfig.DestSysType = SystemType.S3;
-            Match detsRet = r.Match(dbTask.DestPath);
-            taskConfig.DestSrvUrl = detsRet.Groups["s1"].Value + detsRet.Groups["a1"].Value;
+            Match destMatch = r.Match(dbTask.DestPath);
+            taskConfig.DestSrvUrl = destMatch.Groups["s1"].Value + destMatch.Groups["a1"].Value;
             //split path into bucket and path
-            var destPaths = detsRet.Groups["p0"].Value.Split('/').Where(x => x != "").ToList();
+            var destPaths = destMatch.Groups["p0"].Value.Split('/').Where(x => x != "").ToList();
             if (destPaths.Count > 0)
             {
                 taskConfig.DestBucketName = destPaths[0];

@@ -16,7 +16,7 @@ namespace pdrcmd
         private System.Threading.Thread enumThread;
         private TaskConfiguration _task = new TaskConfiguration();
         private List<File> _failedDirectoryList = new List<File>();
-        private FileQueue _srcReaderHelper;
+        private FileQueue _fileQueue;
         private FileDatabase _fileDatabase;
         private StatisticsManager _statisticsManager;
         private ConsoleHelper _consoleHelper;
@@ -29,15 +29,15 @@ namespace pdrcmd
         /// </summary>
         /// <param name="operationType">The operation type</param>
         /// <param name="task">The task configuration</param>
-        /// <param name="srcReaderHelper">The queue helper</param>
+        /// <param name="fileQueue">The file queue</param>
         /// <param name="fileDatabase">The database helper</param>
         /// <param name="statisticsManager">The statistics helper</param>
         /// <param name="consoleHelper">The console output helper</param>
         /// <param name="logger">The logging helper</param>
-        public FileSystemSourceReader(OperationType operationType, TaskConfiguration task, FileQueue srcReaderHelper, FileDatabase fileDatabase, StatisticsManager statisticsManager, ConsoleHelper consoleHelper, Logger logger)
+        public FileSystemSourceReader(OperationType operationType, TaskConfiguration task, FileQueue fileQueue, FileDatabase fileDatabase, StatisticsManager statisticsManager, ConsoleHelper consoleHelper, Logger logger)
         {
             _task = task;
-            _srcReaderHelper = srcReaderHelper;
+            _fileQueue = fileQueue;
             _fileDatabase = fileDatabase;
             _statisticsManager = statisticsManager;
             _consoleHelper = consoleHelper;
@@ -232,24 +232,24 @@ namespace pdrcmd
         {
             try
             {
-                string directory = Path.Combine(_task.SrcPath, fileInfo.RelativePath);
-                var loginfo = new FileInfo(directory);
+                string filePath = Path.Combine(_task.SrcPath, fileInfo.RelativePath);
+                var sourceFileInfo = new FileInfo(filePath);
 
-                fileInfo.Size = loginfo.Length;
-                fileInfo.LastModifiedTime = loginfo.LastWriteTime.Ticks;
+                fileInfo.Size = sourceFileInfo.Length;
+                fileInfo.LastModifiedTime = sourceFileInfo.LastWriteTime.Ticks;
 
                 fileInfo.Status = Status.PENDING;
                 fileInfo.Type = FileType.FILE;
                 fileInfo.JobSeqNum = _task.TaskCurSeqNum;
 
-                while (!_srcReaderHelper.PushFile(fileInfo))
+                while (!_fileQueue.PushFile(fileInfo))
                 {
                     if (NeedToStopEnumeration())
                     {
                         break;
                     }
 
-                    _srcReaderHelper.CanQueueFileObj(500);
+                    _fileQueue.CanQueueFileObj(500);
                 }
             }
             catch (Exception e)
@@ -283,12 +283,12 @@ namespace pdrcmd
                             break;
                         }
                         
-                        var loginfo = new FileInfo(file);
+                        var sourceFileInfo = new FileInfo(file);
 
                         bool checkFlag = true;
                         if (_task.NeedToCheckTimeStamp)
                         {
-                            checkFlag = utility.CheckObjectTimeStamp(_task, loginfo.LastWriteTime);
+                            checkFlag = utility.CheckObjectTimeStamp(_task, sourceFileInfo.LastWriteTime);
                         }
 
                         if (checkFlag)
@@ -296,21 +296,21 @@ namespace pdrcmd
                             File filesObj = new File();
 
                             filesObj.RelativePath = Path.GetRelativePath(_task.SrcPath, file);
-                            filesObj.Size = loginfo.Length;
-                            filesObj.LastModifiedTime = loginfo.LastWriteTime.Ticks;
+                            filesObj.Size = sourceFileInfo.Length;
+                            filesObj.LastModifiedTime = sourceFileInfo.LastWriteTime.Ticks;
 
                             filesObj.Status = Status.PENDING;
                             filesObj.Type = FileType.FILE;
                             filesObj.JobSeqNum = _task.TaskCurSeqNum;
 
-                            while (!_srcReaderHelper.PushFile(filesObj))
+                            while (!_fileQueue.PushFile(filesObj))
                             {
                                 if (NeedToStopEnumeration())
                                 {
                                     break;
                                 }
 
-                                _srcReaderHelper.CanQueueFileObj(500);
+                                _fileQueue.CanQueueFileObj(500);
                             }
                         }
                     }
@@ -372,11 +372,11 @@ namespace pdrcmd
 
             if (!string.IsNullOrEmpty(fileInfo.RelativePath))
             {
-                string directory = Path.Combine(_task.SrcPath, fileInfo.RelativePath);
+                string filePath = Path.Combine(_task.SrcPath, fileInfo.RelativePath);
 
                 try
                 {
-                    stream = System.IO.File.Open(directory, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    stream = System.IO.File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                     stream.Seek(startOffset, SeekOrigin.Begin);
                 }
                 catch (Exception e)

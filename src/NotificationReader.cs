@@ -13,7 +13,7 @@ namespace pdrcmd
 {
     public class NotificationReader : SourceReader
     {
-        private FileQueue _srcReaderHelper;
+        private FileQueue _fileQueue;
         private FileDatabase _fileDatabase;
         private NotificationDatabase _notificationDatabase;
         private StatisticsManager _statisticsManager;
@@ -33,7 +33,7 @@ namespace pdrcmd
         public NotificationReader(GlobalSettings settings,
                                     OperationType operationType,
                                     TaskConfiguration task,
-                                    FileQueue srcReaderHelper,
+                                    FileQueue fileQueue,
                                     FileDatabase fileDatabase,
                                     NotificationDatabase notificationDatabase,
                                     StatisticsManager statisticsManager,
@@ -43,7 +43,7 @@ namespace pdrcmd
             _lastObjectTime = 0;
             _settings = settings;
             _task = task;
-            _srcReaderHelper = srcReaderHelper;
+            _fileQueue = fileQueue;
             _fileDatabase = fileDatabase;
             _notificationDatabase = notificationDatabase;
             _statisticsManager = statisticsManager;
@@ -105,13 +105,13 @@ namespace pdrcmd
 
                                 if (!string.IsNullOrEmpty(fileInfo.RelativePath))
                                 {
-                                    while (!(bQueued = _srcReaderHelper.PushFile(fileInfo)))
+                                    while (!(bQueued = _fileQueue.PushFile(fileInfo)))
                                     {
                                         if (NeedToStopEnumeration())
                                         {
                                             break;
                                         }
-                                        _srcReaderHelper.CanQueueFileObj(500);
+                                        _fileQueue.CanQueueFileObj(500);
                                     }
                                 }
 

@@ -16,7 +16,7 @@ namespace pdrcmd
         private TaskConfiguration _task = new TaskConfiguration();
         private bool bNeedToStopEnumeration;
         private Thread? enumThread;
-        private FileQueue _srcReaderHelper;
+        private FileQueue _fileQueue;
         private FileDatabase _fileDatabase;
         private StatisticsManager _statisticsManager;
         private ConsoleHelper _consoleHelper;
@@ -27,12 +27,12 @@ namespace pdrcmd
         private Utility utility = new Utility();
         private List<File> _failedDirectoryList = [];
 
-        public S3SourceReader(GlobalSettings settings, OperationType operationType, TaskConfiguration task, FileQueue srcReaderHelper,
+        public S3SourceReader(GlobalSettings settings, OperationType operationType, TaskConfiguration task, FileQueue fileQueue,
             FileDatabase fileDatabase, StatisticsManager statisticsManager, ConsoleHelper consoleHelper, Logger logger)
         {
             _settings = settings;
             _task = task;
-            _srcReaderHelper = srcReaderHelper;
+            _fileQueue = fileQueue;
             _fileDatabase = fileDatabase;
             _statisticsManager = statisticsManager;
             _consoleHelper = consoleHelper;
@@ -103,13 +103,13 @@ namespace pdrcmd
                                         JobSeqNum = _task.TaskCurSeqNum
                                     };
                                     if (file.LastModifiedTime > lastModifiedTimeChecker) { lastModifiedTimeChecker = file.LastModifiedTime; }
-                                    while (!_srcReaderHelper.PushFile(file))
+                                    while (!_fileQueue.PushFile(file))
                                     {
                                         if (NeedToStopEnumeration())
                                         {
                                             break;
                                         }
-                                        _srcReaderHelper.CanQueueFileObj(500);
+                                        _fileQueue.CanQueueFileObj(500);
                                     }
                                 }
                             }
@@ -198,13 +198,13 @@ namespace pdrcmd
                         item.Status = Status.PENDING;
                         item.Type = FileType.FILE;
                         item.JobSeqNum = _task.TaskCurSeqNum;
-                        while (!_srcReaderHelper.PushFile(item))
+                        while (!_fileQueue.PushFile(item))
                         {
                             if (NeedToStopEnumeration())
                             {
                                 break;
                             }
-                            _srcReaderHelper.CanQueueFileObj(500);
+                            _fileQueue.CanQueueFileObj(500);
                         }
                     }
                     catch (Exception exception)

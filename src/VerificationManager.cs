@@ -27,7 +27,7 @@ namespace pdrcmd
         VerifyStatisticsManager _verifyStatisticsManager;
         StatisticsManager _statisticsManager;
         FileDatabase _fileDatabase;
-        FileQueue _srcReaderHelper;
+        FileQueue _fileQueue;
         VerifyConsoleHelper _consoleHelper;
         Logger _logger;
         GlobalSettings _settings;
@@ -43,13 +43,13 @@ namespace pdrcmd
         public System.Threading.ManualResetEvent childThreadManualThreadWorkItemsAddingEvent;
         private int ChildThreadWorkItems;
 
-        public VerificationManager(GlobalSettings settings, TaskConfiguration task, FileQueue srcReaderHelper, FileDatabase fileDatabase,
+        public VerificationManager(GlobalSettings settings, TaskConfiguration task, FileQueue fileQueue, FileDatabase fileDatabase,
             VerifyStatisticsManager verifyStatisticsManager, VerifyConsoleHelper consoleHelper, Logger logger,
             GlobalPropertiesHelper globalPropertiesHelper, ConsoleParameters consoleArguments, StatisticsManager statisticsManager)
         {
             _settings = settings;
             _task = task;
-            _srcReaderHelper = srcReaderHelper;
+            _fileQueue = fileQueue;
             _fileDatabase = fileDatabase;
             _verifyStatisticsManager = verifyStatisticsManager;
             _consoleHelper = consoleHelper;
@@ -178,7 +178,7 @@ namespace pdrcmd
                 if (!_globalPropertiesHelper.NeedToTerminateImmediately())
                 {
                     //check if there are any file's left in the queue
-                    fileInfo = _srcReaderHelper.GetFileObj();
+                    fileInfo = _fileQueue.GetFileObj();
                     if (fileInfo != null)
                     {
                         while (!_globalPropertiesHelper.NeedToTerminateImmediately())
@@ -210,7 +210,7 @@ namespace pdrcmd
 
                 if (bCanShutdown && ChildThreadWorkItemsCount() == 0)
                 {
-                    if (_srcReaderHelper.GetFileQueueCount() == 0 || _globalPropertiesHelper.NeedToTerminateImmediately())
+                    if (_fileQueue.GetFileQueueCount() == 0 || _globalPropertiesHelper.NeedToTerminateImmediately())
                     {
                         lock (MatchedObjectsNeedToAddToDatabaseList)
                         {
@@ -224,7 +224,7 @@ namespace pdrcmd
                     }
                 }
 
-                if (_srcReaderHelper.GetFileQueueCount() == 0)
+                if (_fileQueue.GetFileQueueCount() == 0)
                 {
                     System.Threading.Thread.Sleep(100);
                 }
@@ -249,8 +249,8 @@ namespace pdrcmd
                 absSourcePath = utility.GetAbsoluteSrcPath(_task.SrcPath, fileRef.RelativePath, _task.SrcSysType);
                 absDestPath = utility.GetAbsoluteDestPath(_task.DestPath, fileRef.RelativePath, _task.SrcSysType);
 
-                GetObjectMetadataResponse destObjRespone = GetObjectInfo(_task.DestBucketName, absDestPath);
-                ObjectVerifyStatus _verifyStatus = DoesObjectVerified(destObjRespone, fileRef, absSourcePath, absDestPath);
+                GetObjectMetadataResponse destObjResponse = GetObjectInfo(_task.DestBucketName, absDestPath);
+                ObjectVerifyStatus _verifyStatus = DoesObjectVerified(destObjResponse, fileRef, absSourcePath, absDestPath);
                 
                 if (_consoleArguments.UpdateDatabase && _verifyStatus == ObjectVerifyStatus.MATCHED)
                 {
@@ -272,14 +272,14 @@ namespace pdrcmd
             ChildThreadCheckForEventSignal(currentCount);
         }
 
-        private ObjectVerifyStatus DoesObjectVerified(GetObjectMetadataResponse destObjRespone, File srcFileInfo, string absSourcePath, string absDestPath)
+        private ObjectVerifyStatus DoesObjectVerified(GetObjectMetadataResponse destObjResponse, File srcFileInfo, string absSourcePath, string absDestPath)
         {
             var _verifyStatus = ObjectVerifyStatus.UNKNOWN;
 
-            if (destObjRespone.HttpStatusCode == System.Net.HttpStatusCode.OK)
+            if (destObjResponse.HttpStatusCode == System.Net.HttpStatusCode.OK)
             {
-                var destObjectSize = destObjRespone.ContentLength;
-                var destObjectHash = destObjRespone.ETag.Trim('"');
+                var destObjectSize = destObjResponse.ContentLength;
+                var destObjectHash = destObjResponse.ETag.Trim('"');
 
                 var objSizeMatchStatus = true;
 
@@ -298,15 +298,15 @@ namespace pdrcmd
 
                 if (objSizeMatchStatus)
                 {
-                    var srcObjHash = destObjectHash;
-                    var destObjHash = srcFileInfo.S3Etag;
+                    var destObjHash = destObjectHash;
+                    var srcObjHash = srcFileInfo.S3Etag;
 
                     var bIsHashCompared = false;
 
-                    if ((destObjHash == null && srcObjHash.Contains('-')) ||
-                        (destObjHash != null && destObjHash.Contains('-')))
+                    if ((srcObjHash == null && destObjHash.Contains('-')) ||
+                        (srcObjHash != null && srcObjHash.Contains('-')))
                     {
-                        if (destObjHash != null && string.Compare(destObjHash, srcObjHash) == 0)
+                        if (srcObjHash != null && string.Compare(srcObjHash, destObjHash) == 0)
                         {
                             bIsHashCompared = true;
                         }
@@ -314,7 +314,7 @@ namespace pdrcmd
                         {
 
                             var partSizeList = new List<long>();
-                            if (bCanGetPartSize && srcObjHash.Contains('-'))
+                            if (bCanGetPartSize && destObjHash.Contains('-'))
                             {
                                 partSizeList = GetPartsSizes(_task.DestBucketName, absDestPath, amazonS3DestClient);
 
@@ -335,11 +335,11 @@ namespace pdrcmd
                                 {
                                     if (_task.SrcSysType == SystemType.FILE_SYSTEM)
                                     {
-                                        destObjHash = GetHash(srcFileInfo, "", "", null, partSizeList, absSourcePath);
+                                        srcObjHash = GetHash(srcFileInfo, "", "", null, partSizeList, absSourcePath);
                                     }
                                     else
                                     {
-                                        destObjHash = GetHash(srcFileInfo, _task.SrcBucketName, absSourcePath, amazonS3SrcClient, partSizeList, null);
+                                        srcObjHash = GetHash(srcFileInfo, _task.SrcBucketName, absSourcePath, amazonS3SrcClient, partSizeList, null);
                                     }
                                 }
                                 catch (Exception ex)
@@ -349,30 +349,30 @@ namespace pdrcmd
                                     throw new Exception("srcdestnullexception");
                                 }
                                 bIsHashCompared = true;
-                                objSizeMatchStatus = CompareObjectHash(srcFileInfo, destObjHash, srcObjHash);
+                                objSizeMatchStatus = CompareObjectHash(srcFileInfo, srcObjHash, destObjHash);
 
                             }
                             else
                             {
-                                destObjHash = null;
+                                srcObjHash = null;
                             }
                         }
                     }
 
                     if (!bIsHashCompared)
                     {
-                        if (destObjHash == null)
+                        if (srcObjHash == null)
                         {
                             var partSizeList = new List<long>();
                             try
                             {
                                 if (_task.SrcSysType == SystemType.FILE_SYSTEM)
                                 {
-                                    destObjHash = GetHash(srcFileInfo, "", "", null, partSizeList, absSourcePath);
+                                    srcObjHash = GetHash(srcFileInfo, "", "", null, partSizeList, absSourcePath);
                                 }
                                 else
                                 {
-                                    destObjHash = GetHash(srcFileInfo, _task.SrcBucketName, absSourcePath, amazonS3SrcClient, partSizeList, null);
+                                    srcObjHash = GetHash(srcFileInfo, _task.SrcBucketName, absSourcePath, amazonS3SrcClient, partSizeList, null);
                                 }
                             }
                             catch (Exception ex)
@@ -383,12 +383,12 @@ namespace pdrcmd
                             }
                         }
 
-                        if (srcObjHash.Contains('-'))
+                        if (destObjHash.Contains('-'))
                         {
                             var partSizeList = new List<long>();
                             try
                             {
-                                srcObjHash = GetHash(srcFileInfo, _task.DestBucketName, absDestPath, amazonS3DestClient, partSizeList);
+                                destObjHash = GetHash(srcFileInfo, _task.DestBucketName, absDestPath, amazonS3DestClient, partSizeList);
                             }
                             catch (Exception ex)
                             {
@@ -398,7 +398,7 @@ namespace pdrcmd
                             }
                         }
 
-                        objSizeMatchStatus = CompareObjectHash(srcFileInfo, destObjHash, srcObjHash);
+                        objSizeMatchStatus = CompareObjectHash(srcFileInfo, srcObjHash, destObjHash);
 
                     }
                 }
@@ -450,7 +450,7 @@ namespace pdrcmd
                     _logger.LogInfo(srcFileInfo.RelativePath + " - Object matches.");
                 }
             }
-            else if (destObjRespone.HttpStatusCode == System.Net.HttpStatusCode.NotFound)
+            else if (destObjResponse.HttpStatusCode == System.Net.HttpStatusCode.NotFound)
             {
                 _verifyStatisticsManager.IncreaseObjNotExist(srcFileInfo.Size);
                 System.Threading.Interlocked.Increment(ref _consoleHelper.TotalMissingFiles);
@@ -467,7 +467,7 @@ namespace pdrcmd
                 System.Threading.Interlocked.Increment(ref _consoleHelper.TotalFailedFiles);
                 _verifyStatus = ObjectVerifyStatus.FAILED;
 
-                _logger.LogError(srcFileInfo.RelativePath + " - Failed to get object from destination (GetObjectMetadata): " + destObjRespone.HttpStatusCode.ToString());
+                _logger.LogError(srcFileInfo.RelativePath + " - Failed to get object from destination (GetObjectMetadata): " + destObjResponse.HttpStatusCode.ToString());
             }
 
             return _verifyStatus;
@@ -610,8 +610,8 @@ namespace pdrcmd
         {
             var _verifyStatus = ObjectVerifyStatus.UNKNOWN;
 
-            List<string> _propertoesListOutput = CompareObjectProperties(srcObjProp, dstObjProp);
-            if (_propertoesListOutput.Count == 0)
+            List<string> _propertiesListOutput = CompareObjectProperties(srcObjProp, dstObjProp);
+            if (_propertiesListOutput.Count == 0)
             {
                 _verifyStatisticsManager.IncreaseHashMatched(fileInfo.Size);
                 System.Threading.Interlocked.Increment(ref _consoleHelper.TotalMatchedFiles);
@@ -625,7 +625,7 @@ namespace pdrcmd
 
                 if (_settings.LogLevel >= 1)
                 {
-                    foreach (string _propertyString in _propertoesListOutput)
+                    foreach (string _propertyString in _propertiesListOutput)
                     {
                         _logger.LogError(fileInfo.RelativePath + " - " + _propertyString);
                     }
@@ -910,8 +910,8 @@ namespace pdrcmd
             {
                 IEnumerable<string> enumFilesObj = System.IO.Directory.EnumerateFiles(directoryPath, "*", SearchOption.TopDirectoryOnly);
                 GetFiles(enumFilesObj);
-                var enumDirsnObj = System.IO.Directory.EnumerateDirectories(directoryPath, "*", SearchOption.TopDirectoryOnly);
-                foreach (string dir in enumDirsnObj)
+                var enumDirsObj = System.IO.Directory.EnumerateDirectories(directoryPath, "*", SearchOption.TopDirectoryOnly);
+                foreach (string dir in enumDirsObj)
                 {
                     if (NeedToStopEnumeration())
                     {
@@ -959,13 +959,13 @@ namespace pdrcmd
                                 _fileObject.Type = FileType.FILE;
                                 _fileObject.JobSeqNum = _task.TaskCurSeqNum;
 
-                                while (!_srcReaderHelper.PushFile(_fileObject))
+                                while (!_fileQueue.PushFile(_fileObject))
                                 {
                                     if (NeedToStopEnumeration())
                                     {
                                         break;
                                     }
-                                    _srcReaderHelper.CanQueueFileObj(500);
+                                    _fileQueue.CanQueueFileObj(500);
                                 }
                             }
                         }
@@ -1026,13 +1026,13 @@ namespace pdrcmd
                                     _fileObject.Type = FileType.FILE;
                                     _fileObject.JobSeqNum = _task.TaskCurSeqNum;
 
-                                    while (!_srcReaderHelper.PushFile(_fileObject))
+                                    while (!_fileQueue.PushFile(_fileObject))
                                     {
                                         if (NeedToStopEnumeration())
                                         {
                                             break;
                                         }
-                                        _srcReaderHelper.CanQueueFileObj(500);
+                                        _fileQueue.CanQueueFileObj(500);
                                     }
                                 }
                             }

@@ -102,20 +102,20 @@ namespace pdrcmd
         /// </summary>
         private void ConsoleData(bool bLastRequest = false)
         {
-            var bVerified = Interlocked.Read(ref TotalMatchedFiles);
-            var bMissing = Interlocked.Read(ref TotalMissingFiles);
-            var bDifferent = Interlocked.Read(ref TotalDifferFiles);
-            var bFailed = Interlocked.Read(ref TotalFailedFiles);
+            var totalMatchedCount = Interlocked.Read(ref TotalMatchedFiles);
+            var totalMissingCount = Interlocked.Read(ref TotalMissingFiles);
+            var totalDifferCount = Interlocked.Read(ref TotalDifferFiles);
+            var totalFailedCount = Interlocked.Read(ref TotalFailedFiles);
 
             if (!bLastRequest)
             {
                 Console.Write("\rMatches: {0}   Missing: {1}   Different: {2}   Failures: {3}",
-                    bVerified, bMissing, bDifferent, bFailed);
+                    totalMatchedCount, totalMissingCount, totalDifferCount, totalFailedCount);
             }
             else
             {
                 Console.Write("\rMatches: {0}   Missing: {1}   Different: {2}   Failures: {3}\n",
-                    bVerified, bMissing, bDifferent, bFailed);
+                    totalMatchedCount, totalMissingCount, totalDifferCount, totalFailedCount);
             }
         }
 
