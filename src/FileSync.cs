@@ -385,8 +385,6 @@ namespace pdrcmd
 
                 if (_consoleArguments.TaskID != 0 || !string.IsNullOrEmpty(_consoleArguments.TaskName))
                 {
-                    //********заполнение списка заданий 
-
                     if (_consoleArguments.TaskID != 0)
                     {
                         filteredTaskList = completeTaskList.Where(x => x.TaskID == _consoleArguments.TaskID).ToList();
@@ -396,8 +394,6 @@ namespace pdrcmd
                     {
                         filteredTaskList = completeTaskList.Where(x => string.Compare(x.TaskName.ToLower(), _consoleArguments.TaskName.ToLower()) == 0).ToList();
                     }
-
-                    //*********************************
 
                     if (filteredTaskList.Count == 0)
                     {
@@ -1100,7 +1096,7 @@ namespace pdrcmd
         }
         #endregion
 
-        #region 接続テストメソッド
+        #region CONNECTION_CHECK_FUNCTIONS
 
         private bool TasksPreCheck(List<TaskConfiguration> tasks)
         {
@@ -1438,7 +1434,7 @@ namespace pdrcmd
         }
         #endregion
 
-        #region オブジェクトロック試験メソッド
+        #region OBJECT_LOCK_TEST_FUNCTIONS
 
         private void CreateBucketWithObjectLock(TaskConfiguration task)
         {
