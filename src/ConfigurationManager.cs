@@ -47,8 +47,7 @@ namespace pdrcmd
                     AllowTrailingCommas = true,
                     ReadCommentHandling = JsonCommentHandling.Skip
                 };
-                ConfigurationJson config = new ConfigurationJson();
-                config = System.Text.Json.JsonSerializer.Deserialize<ConfigurationJson>(jsonData, jsonOptions);
+                ConfigurationJson config = System.Text.Json.JsonSerializer.Deserialize<ConfigurationJson>(jsonData, jsonOptions);
 
                 MapJsonToModel(config);
             }

@@ -236,7 +236,7 @@ namespace pdrcmd
             if (_settings.NeedToCheckDataVolumeLimitation)
             {
                 if (_settings.MaxDataVolumeBytes <=
-                    _settings.CurrentGlobalDataVolumeBytes + (UInt64)Convert.ToUInt64(_statisticsManager.GetTaskStatistics().TotalBytes))
+                    _settings.CurrentGlobalDataVolumeBytes + Convert.ToUInt64(_statisticsManager.GetTaskStatistics().TotalBytes))
                 {
                     bRet = false;
                 }
@@ -498,9 +498,7 @@ namespace pdrcmd
 
                 putObjRequest.BucketName = _task.DestBucketName;
 
-                string strAbsoluteDestPath = string.Empty;
-
-                strAbsoluteDestPath = _utility.GetAbsoluteDestPath(_task.DestPath, fileInfo.RelativePath, _task.SrcSysType);
+                string strAbsoluteDestPath = _utility.GetAbsoluteDestPath(_task.DestPath, fileInfo.RelativePath, _task.SrcSysType);
                     
                 putObjRequest.Key = strAbsoluteDestPath;
 
@@ -880,12 +878,10 @@ namespace pdrcmd
                 }
                 catch (AmazonS3Exception awsEx)
                 {
-                    amazonS3Exception = new AmazonS3Exception("");
                     amazonS3Exception = awsEx;
                 }
                 catch (Exception ex)
                 {
-                    generalException = new Exception();
                     generalException = ex;
                 }
 

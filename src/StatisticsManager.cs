@@ -12,7 +12,6 @@ namespace pdrcmd
         public StatisticsManager(ConsoleHelper consoleHelper, GlobalSettings settings)
         {
             _consoleHelper = consoleHelper;
-            _settings = new GlobalSettings();
             _settings = settings;
             _taskStatistics = new TaskStatistics();
         }

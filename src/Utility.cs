@@ -202,18 +202,12 @@ namespace pdrcmd
 
         public string GetHexString(byte[] hash)
         {
-            string retVal = string.Empty;
-
-            retVal = ToHexString(hash);
-            return retVal;
+            return ToHexString(hash);
         }
 
         public string GetBase64String(byte[] hash)
         {
-            string retval = string.Empty;
-
-            retval = Convert.ToBase64String(hash);
-            return retval;
+            return Convert.ToBase64String(hash);
         }
 
         public byte[] GetHashFromFile(string filePath, int partCount=0)
@@ -309,14 +303,14 @@ namespace pdrcmd
             {
                 long fileSize = inputStream.Length;
 
-                long partSize = (long)(fileSize / partCount);
+                long partSize = fileSize / partCount;
 
                 //Round part size up to a multiple of 1MB
-                long remainingBytes = (long)(partSize % 1048576);
+                long remainingBytes = partSize % 1048576;
 
                 if (remainingBytes != 0)
                 {
-                    partSize = (long)(partSize + 1048576 - remainingBytes);
+                    partSize = partSize + 1048576 - remainingBytes;
                 }
 
                 long remainingSize = 0;

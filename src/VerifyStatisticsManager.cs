@@ -10,7 +10,6 @@ namespace pdrcmd
         public VerifyStatisticsManager(VerifyConsoleHelper consoleHelper, GlobalSettings settings)
         {
             _consoleHelper = consoleHelper;
-            _settings = new GlobalSettings();
             _settings = settings;
             _verifyTaskStatistic = new VerifyTaskStatistics();
         }
