@@ -615,7 +615,7 @@ namespace pdrcmd
                                 eFailureCategory = FailureCategory.OTHER;
                             }
                         }
-                        else if ((string.Compare(amazonS3Exception.ErrorCode.ToLower(), "slowdown") == 0 && nPutObjectRetryCount < 120) || nPutObjectRetryCount < _task.DestMaxErrorRetry)
+                        else if ((string.Compare(amazonS3Exception.ErrorCode.ToLower(), "slowdown") == 0 && nPutObjectRetryCount < Constants.SLOWDOWN_RETRY_COUNT) || nPutObjectRetryCount < _task.DestMaxErrorRetry)
                         {
                             // Upload failed. retry 
                             nPutObjectRetryCount++;
@@ -916,7 +916,7 @@ namespace pdrcmd
                             strLogMsg = fiInfo.FileInfo.RelativePath + " - Failed to upload file (Part " + fiInfo.PartNumber.ToString() + " of " + fiInfo.FileUploadWatcher.TotalPartsToUpload.ToString() + "): " + generalException.Message;
                         }
                     }
-                    else if ((string.Compare(amazonS3Exception.ErrorCode.ToLower(), "slowdown") == 0 && nPutObjectRetryCount < 120) || nPutObjectRetryCount < _task.DestMaxErrorRetry)
+                    else if ((string.Compare(amazonS3Exception.ErrorCode.ToLower(), "slowdown") == 0 && nPutObjectRetryCount < Constants.SLOWDOWN_RETRY_COUNT) || nPutObjectRetryCount < _task.DestMaxErrorRetry)
                     {
                         // Upload failed. retry 
                         nPutObjectRetryCount++;

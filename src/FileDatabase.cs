@@ -49,7 +49,7 @@ namespace pdrcmd
                 dbName = $"pdr_files_{dbIndex.ToString()}.db";
                 connectionDefinition.DataSource = Path.Combine(_settings.DatabasePath, dbName);
                 sqConnection = new SqliteConnection(connectionDefinition.ConnectionString);
-                sqConnection.DefaultTimeout = 60;
+                sqConnection.DefaultTimeout = Constants.DATABASE_TIMEOUT;
             }
             catch (Exception ex)
             {

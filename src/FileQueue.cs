@@ -24,7 +24,7 @@ namespace pdrcmd
         public bool PushFile(File fileObj)
         {
             bool bRet = false;
-            if (queuedFileList.Count < 100) //pause producer if over 100 entries in queued list
+            if (queuedFileList.Count < Constants.QUEUE_FILE_LIST_UPPER_THRESOLD) //pause producer if over 100 entries in queued list
             {
                 lock (queuedFileList)
                 {
@@ -45,7 +45,7 @@ namespace pdrcmd
                 {
                     fileObj = queuedFileList.Dequeue();
                 }
-                if (queuedFileList.Count <= 90)
+                if (queuedFileList.Count <= Constants.QUEUE_FILE_LIST_LOWER_THRESOLD)
                 {
                     queuedListEvent.Set();
                 }
@@ -68,7 +68,7 @@ namespace pdrcmd
             bool bRet = false;
             do
             {
-                if (queuedFileList.Count < 100)
+                if (queuedFileList.Count < Constants.QUEUE_FILE_LIST_UPPER_THRESOLD)
                 {
                     bRet = true;
                     break;

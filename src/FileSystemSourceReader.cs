@@ -249,7 +249,7 @@ namespace pdrcmd
                         break;
                     }
 
-                    _fileQueue.CanQueueFileObj(500);
+                    _fileQueue.CanQueueFileObj(Constants.QUEUE_FILE_TIMEOUT);
                 }
             }
             catch (Exception e)
@@ -310,7 +310,7 @@ namespace pdrcmd
                                     break;
                                 }
 
-                                _fileQueue.CanQueueFileObj(500);
+                                _fileQueue.CanQueueFileObj(Constants.QUEUE_FILE_TIMEOUT);
                             }
                         }
                     }

@@ -38,7 +38,7 @@ namespace pdrcmd
                 dbName = "pdr_journal_" + dbIndex.ToString() + ".db";
                 builder.DataSource = Path.Combine(_settings.DatabasePath, dbName);
                 connection = new SqliteConnection(builder.ConnectionString);
-                connection.DefaultTimeout = 60; // seconds
+                connection.DefaultTimeout = Constants.DATABASE_TIMEOUT; // seconds
             }
             catch (Exception e)
             {

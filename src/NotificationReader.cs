@@ -111,7 +111,7 @@ namespace pdrcmd
                                         {
                                             break;
                                         }
-                                        _fileQueue.CanQueueFileObj(500);
+                                        _fileQueue.CanQueueFileObj(Constants.QUEUE_FILE_TIMEOUT);
                                     }
                                 }
 

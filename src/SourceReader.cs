@@ -109,7 +109,7 @@ namespace pdrcmd
                                         {
                                             break;
                                         }
-                                        _fileQueue.CanQueueFileObj(500);
+                                        _fileQueue.CanQueueFileObj(Constants.QUEUE_FILE_TIMEOUT);
                                     }
                                 }
                             }
@@ -204,7 +204,7 @@ namespace pdrcmd
                             {
                                 break;
                             }
-                            _fileQueue.CanQueueFileObj(500);
+                            _fileQueue.CanQueueFileObj(Constants.QUEUE_FILE_TIMEOUT);
                         }
                     }
                     catch (Exception exception)

@@ -290,7 +290,7 @@ namespace pdrcmd
                     System.Threading.Interlocked.Increment(ref _consoleHelper.TotalDifferFiles);
 
                     objSizeMatchStatus = false;
-                    if (_settings.LogLevel >= 1)
+                    if (_settings.LogLevel >= (int)LogLevels.INFO)
                     {
                         _logger.LogError(srcFileInfo.RelativePath + " - Object size does not match.");
                     }
@@ -456,7 +456,7 @@ namespace pdrcmd
                 System.Threading.Interlocked.Increment(ref _consoleHelper.TotalMissingFiles);
                 _verifyStatus = ObjectVerifyStatus.MISSING;
 
-                if (_settings.LogLevel >= 1)
+                if (_settings.LogLevel >= (int)LogLevels.INFO)
                 {
                     _logger.LogError(srcFileInfo.RelativePath + " - Object does not exist at destination.");
                 }
@@ -506,7 +506,7 @@ namespace pdrcmd
                 _verifyStatisticsManager.IncreaseHashNotMatched(fileInfo.Size);
                 System.Threading.Interlocked.Increment(ref _consoleHelper.TotalDifferFiles);
 
-                if (_settings.LogLevel >= 1)
+                if (_settings.LogLevel >= (int)LogLevels.INFO)
                 {
                     _logger.LogError(fileInfo.RelativePath + " - Object hash does not match.");
                 }
@@ -623,7 +623,7 @@ namespace pdrcmd
                 System.Threading.Interlocked.Increment(ref _consoleHelper.TotalDifferFiles);
                 _verifyStatus = ObjectVerifyStatus.NOT_MATCHED;
 
-                if (_settings.LogLevel >= 1)
+                if (_settings.LogLevel >= (int)LogLevels.INFO)
                 {
                     foreach (string _propertyString in _propertiesListOutput)
                     {
@@ -671,7 +671,7 @@ namespace pdrcmd
                 }
             }
 
-            if (bIsCompareSucceed || _settings.LogLevel >= 1)
+            if (bIsCompareSucceed || _settings.LogLevel >= (int)LogLevels.INFO)
             {
                 //-acl
                 if (_task.ACLRequired)
@@ -713,7 +713,7 @@ namespace pdrcmd
                 }
             }
 
-            if (bIsCompareSucceed || _settings.LogLevel >= 1)
+            if (bIsCompareSucceed || _settings.LogLevel >= (int)LogLevels.INFO)
             {
                 //-tags
                 if (_task.TagsRequired)
@@ -749,7 +749,7 @@ namespace pdrcmd
                 }
             }
 
-            if (bIsCompareSucceed || _settings.LogLevel >= 1)
+            if (bIsCompareSucceed || _settings.LogLevel >= (int)LogLevels.INFO)
             {
                 //-objectLock
                 if (_task.ObjectLockRequired)
@@ -965,7 +965,7 @@ namespace pdrcmd
                                     {
                                         break;
                                     }
-                                    _fileQueue.CanQueueFileObj(500);
+                                    _fileQueue.CanQueueFileObj(Constants.QUEUE_FILE_TIMEOUT);
                                 }
                             }
                         }
@@ -1032,7 +1032,7 @@ namespace pdrcmd
                                         {
                                             break;
                                         }
-                                        _fileQueue.CanQueueFileObj(500);
+                                        _fileQueue.CanQueueFileObj(Constants.QUEUE_FILE_TIMEOUT);
                                     }
                                 }
                             }
