@@ -78,7 +78,7 @@ namespace pdrcmd
                     bRet = CheckForDuplicateTask();
                     if (bRet)
                     {
-                        if (_consoleArguments.TaskID == 0)
+                        if (_consoleArguments.TaskID == 0 && string.IsNullOrEmpty(_consoleArguments.TaskName))
                         {
                             bRet = TasksPreCheck(_configurationManager.taskList);
                         }
@@ -100,7 +100,7 @@ namespace pdrcmd
                     bRet = CheckForDuplicateTask();
                     if (bRet)
                     {
-                        if (_consoleArguments.TaskID == 0)
+                        if (_consoleArguments.TaskID == 0 && string.IsNullOrEmpty(_consoleArguments.TaskName))
                         {
                             bRet = TasksPreCheck(_configurationManager.taskList);
                         }
@@ -119,7 +119,7 @@ namespace pdrcmd
                 bRet = CheckForDuplicateTask();
                 if (bRet)
                 {
-                    if (_consoleArguments.TaskID == 0)
+                    if (_consoleArguments.TaskID == 0 && string.IsNullOrEmpty(_consoleArguments.TaskName))
                     {
                         bRet = TasksPreCheck(_configurationManager.taskList);
                     }
@@ -1191,7 +1191,7 @@ namespace pdrcmd
                 {
                     clientConfig.SignatureVersion = task.SrcSignatureVersion.ToString();
                 }
-                AmazonS3Client client = new AmazonS3Client(task.SrcAccessKey, task.SrcSecretKey, clientConfig);
+                using AmazonS3Client client = new AmazonS3Client(task.SrcAccessKey, task.SrcSecretKey, clientConfig);
 
                 bRet = S3BucketExistAsync(client, task.SrcBucketName).GetAwaiter().GetResult();
                 if (!bRet)
@@ -1229,7 +1229,7 @@ namespace pdrcmd
                 {
                     clientConfig.SignatureVersion = task.DestSignatureVersion.ToString();
                 }
-                AmazonS3Client client = new AmazonS3Client(task.DestAccessKey, task.DestSecretKey, clientConfig);
+                using AmazonS3Client client = new AmazonS3Client(task.DestAccessKey, task.DestSecretKey, clientConfig);
 
                 bRet = S3BucketExistAsync(client, task.DestBucketName).GetAwaiter().GetResult();
                 if (!bRet)
@@ -1269,7 +1269,7 @@ namespace pdrcmd
                 {
                     clientConfig.SignatureVersion = task.DestSignatureVersion.ToString();
                 }
-                AmazonS3Client client = new AmazonS3Client(task.DestAccessKey, task.DestSecretKey, clientConfig);
+                using AmazonS3Client client = new AmazonS3Client(task.DestAccessKey, task.DestSecretKey, clientConfig);
 
                 Amazon.S3.Model.ListMultipartUploadsResponse listMultipartResponse = new Amazon.S3.Model.ListMultipartUploadsResponse();
 

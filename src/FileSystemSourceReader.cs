@@ -167,6 +167,8 @@ namespace pdrcmd
         //-------------------------------------------------------------------------
         private void GetFileStructure(string directoryPath)
         {
+            //The source folder itself is recorded with an empty path
+            string strRelativePath = Path.GetRelativePath(_task.SrcPath, directoryPath) == "." ? string.Empty : Path.GetRelativePath(_task.SrcPath, directoryPath);
             try
             {
                 //Getting files in directory
@@ -189,16 +191,16 @@ namespace pdrcmd
                 {
                     _statisticsManager.IncreaseSucceedDirCount();
 
-                    if (_failedDirectoryList.Any(x => x.RelativePath == Path.GetRelativePath(_task.SrcPath, directoryPath)))
+                    if (_failedDirectoryList.Any(x => x.RelativePath == strRelativePath))
                     {
                         //Remove from failed directory in db
-                        _fileDatabase.RemoveFile(Path.GetRelativePath(_task.SrcPath, directoryPath));
+                        _fileDatabase.RemoveFile(strRelativePath);
                     }
                 }
             }
             catch (Exception e)
             {
-                if (!_failedDirectoryList.Any(x => x.RelativePath == Path.GetRelativePath(_task.SrcPath, directoryPath)))
+                if (!_failedDirectoryList.Any(x => x.RelativePath == strRelativePath))
                 {
                     File objQueue = new File();
 

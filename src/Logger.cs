@@ -58,7 +58,7 @@ namespace pdrcmd
 
                         DateTimeOffset localTime = DateTime.Now;
                         currentTime = String.Format("{0:s}", localTime) +
-                                      String.Format("{0:zz}", localTime);
+                                      String.Format("{0:zzz}", localTime);
 
                         message += msgType;
                         message += " ";

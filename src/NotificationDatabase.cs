@@ -93,6 +93,8 @@ namespace pdrcmd
                         command.Parameters.AddWithValue("@param6", (int)notification.NotificationType);
                         command.ExecuteNonQuery();
                         transaction.Commit();
+
+                        notificationAddedEvent.Set();
                     }
                     catch (Exception e)
                     {

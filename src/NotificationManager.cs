@@ -45,7 +45,7 @@ namespace pdrcmd
                     EnableAutoOffsetStore = false
                 };
 
-                var consumer = new ConsumerBuilder<Ignore, string>(consumerConfig).Build();
+                using var consumer = new ConsumerBuilder<Ignore, string>(consumerConfig).Build();
                 consumer.Subscribe(_task.NotificationTopic);
 
                 var jsonOptions = new JsonSerializerOptions
@@ -190,6 +190,7 @@ namespace pdrcmd
                         _logger.LogError("Something goes wrong while polling notification from server (StartPollNotifications): " + e.Message);
                     }
                 }
+                consumer.Close();
             }
             catch (Exception e)
             {

@@ -216,12 +216,14 @@ namespace pdrcmd
             }
             catch (Exception e)
             {
+                sourceObject.stream?.Dispose();
                 sourceObject = null;
                 _logger.LogError(fileInfo.RelativePath + " - Failed to read object (GetS3Object): " + e.Message);
             }
 
             if (!success)
             {
+                sourceObject?.stream?.Dispose();
                 sourceObject = null;
             }
             

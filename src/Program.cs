@@ -209,14 +209,14 @@ namespace pdrcmd
 
         private static void Console_CancelKeyPress(object sender, ConsoleCancelEventArgs e)
         {
-            if (consoleParameters.OperationType == OperationType.COPY ||
+            if (fileSync != null && (consoleParameters.OperationType == OperationType.COPY ||
                 consoleParameters.OperationType == OperationType.RETRY ||
                 consoleParameters.OperationType == OperationType.VERIFY ||
-                consoleParameters.OperationType == OperationType.REPLICATE)
+                consoleParameters.OperationType == OperationType.REPLICATE))
             {
                 fileSync.Stop();
 
-                if (lastCancelRequestedTime < DateTime.Now.AddSeconds(CANCEL_TIMEOUT))
+                if (lastCancelRequestedTime <= DateTime.Now && DateTime.Now < lastCancelRequestedTime.AddSeconds(CANCEL_TIMEOUT))
                 {
                     e.Cancel = false;
                 }

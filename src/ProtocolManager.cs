@@ -72,7 +72,7 @@ namespace pdrcmd
             }
 
             DateTimeOffset timeOfToday = DateTimeOffset.Now;
-            string time = string.Format("{0:s}", timeOfToday) + string.Format("{0:zz}", timeOfToday);
+            string time = string.Format("{0:s}", timeOfToday) + string.Format("{0:zzz}", timeOfToday);
 
             strProtocolEntry += strtype;
             strProtocolEntry += " ";
@@ -127,13 +127,17 @@ namespace pdrcmd
             {
                 Console.WriteLine("Failed to create protocol file (CreateProtocol): " + e.Message);
             }
+            finally
+            {
+                locker.ReleaseLock();
+            }
         }
 
         private string PrepareCustomMessage(string msg = null, bool bNeedAsterisk = true, MsgType type = MsgType.LOG_INFO)
         {
             string returnMsg = string.Empty;
             DateTimeOffset timeOfToday = DateTimeOffset.Now;
-            string time = string.Format("{0:s}", timeOfToday) + string.Format("{0:zz}", timeOfToday);
+            string time = string.Format("{0:s}", timeOfToday) + string.Format("{0:zzz}", timeOfToday);
             string messageType;
 
             switch (type)

@@ -329,6 +329,7 @@ namespace pdrcmd
             }
             catch (Exception e)
             {
+                item.stream?.Dispose();
                 item = null;
                 _logger.LogError(fileInfo.RelativePath + " - Failed to read object (GetS3Object): " + e.Message);
                 isSuccess = false;
@@ -336,6 +337,7 @@ namespace pdrcmd
 
             if (isSuccess == false)
             {
+                item?.stream?.Dispose();
                 item = null;
             }
 

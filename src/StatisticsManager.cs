@@ -85,15 +85,18 @@ namespace pdrcmd
 
         public TaskStatistics GetTaskStatistics()
         {
-            TaskStatistics taskStatistics = new TaskStatistics()
+            lock (this)
             {
-                SucceedDirsCount = _taskStatistics.SucceedDirsCount,
-                FailedDirsCount = _taskStatistics.FailedDirsCount,
-                SucceedFilesCount = _taskStatistics.SucceedFilesCount,
-                FailedFilesCount = _taskStatistics.FailedFilesCount,
-                TotalBytes = _taskStatistics.TotalBytes,
-            };
-            return taskStatistics;
+                TaskStatistics taskStatistics = new TaskStatistics()
+                {
+                    SucceedDirsCount = _taskStatistics.SucceedDirsCount,
+                    FailedDirsCount = _taskStatistics.FailedDirsCount,
+                    SucceedFilesCount = _taskStatistics.SucceedFilesCount,
+                    FailedFilesCount = _taskStatistics.FailedFilesCount,
+                    TotalBytes = _taskStatistics.TotalBytes,
+                };
+                return taskStatistics;
+            }
         }
     } //StatisticsManager
 }

@@ -319,7 +319,7 @@ namespace pdrcmd
 
                 using (BinaryReader reader = new BinaryReader(inputStream))
                 {
-                    for (int idx = 0; idx < partCount; idx++)
+                    for (int idx = 0; idx < partCount && remainingSize < inputStream.Length; idx++)
                     {
                         MD5 partHash = new MD5CryptoServiceProvider();
 

@@ -436,7 +436,7 @@ namespace pdrcmd
                             _verifyStatisticsManager.IncreaseFailedFile();
                             System.Threading.Interlocked.Increment(ref _consoleHelper.TotalFailedFiles);
                             _verifyStatus = ObjectVerifyStatus.FAILED;
-                            _logger.LogError(srcFileInfo.RelativePath + " - " + destObjProperties.ErrorMessage);
+                            _logger.LogError(srcFileInfo.RelativePath + " - " + (srcObjProperties.HasError ? srcObjProperties.ErrorMessage : destObjProperties.ErrorMessage));
                         }
                     }
                 }
@@ -583,16 +583,15 @@ namespace pdrcmd
                     Key = key
                 };
 
-                GetObjectResponse getObjectResponse = GetObjectStreamAsync(request, client).GetAwaiter().GetResult();
+                using GetObjectResponse getObjectResponse = GetObjectStreamAsync(request, client).GetAwaiter().GetResult();
                 if (getObjectResponse.HttpStatusCode == HttpStatusCode.OK)
                 {
                     objHash = GetHashFromStream(getObjectResponse.ResponseStream, partSizeList);
                 }
                 else
                 {
-                    _verifyStatisticsManager.IncreaseFailedFile();
                     System.Threading.Interlocked.Increment(ref _consoleHelper.TotalFailedFiles);
-                    _logger.LogError(fileInfo.RelativePath + " - Failed to read Object stream.");
+                    throw new Exception("Failed to read Object stream.");
                 }
             }
             else
@@ -802,7 +801,7 @@ namespace pdrcmd
                     {
                         foreach (var partSize in partSizeList)
                         {
-                            var partMd5Handler = new MD5CryptoServiceProvider();
+                            using var partMd5Handler = new MD5CryptoServiceProvider();
 
                             var iterations = (int)(partSize / _settings.BufferSizeBytes);
                             if (partSize % _settings.BufferSizeBytes != 0)

@@ -67,10 +67,13 @@ namespace pdrcmd
 
         public VerifyTaskStatistics GetVerifyStatistics()
         {
-            VerifyTaskStatistics result = new VerifyTaskStatistics {SucceedDirCount = _verifyTaskStatistic.SucceedDirCount, FailedDirCount = _verifyTaskStatistic.FailedDirCount, HashMatchedCount = _verifyTaskStatistic.HashMatchedCount, HashMatchedBytes = _verifyTaskStatistic.HashMatchedBytes, ObjNotExistCount = _verifyTaskStatistic.ObjNotExistCount, ObjNotExistBytes = _verifyTaskStatistic.ObjNotExistBytes,
-                HashNotMatchedCount = _verifyTaskStatistic.HashNotMatchedCount, HashNotMatchedBytes = _verifyTaskStatistic.HashNotMatchedBytes, FailedFileCount = _verifyTaskStatistic.FailedFileCount};
+            lock (this)
+            {
+                VerifyTaskStatistics result = new VerifyTaskStatistics {SucceedDirCount = _verifyTaskStatistic.SucceedDirCount, FailedDirCount = _verifyTaskStatistic.FailedDirCount, HashMatchedCount = _verifyTaskStatistic.HashMatchedCount, HashMatchedBytes = _verifyTaskStatistic.HashMatchedBytes, ObjNotExistCount = _verifyTaskStatistic.ObjNotExistCount, ObjNotExistBytes = _verifyTaskStatistic.ObjNotExistBytes,
+                    HashNotMatchedCount = _verifyTaskStatistic.HashNotMatchedCount, HashNotMatchedBytes = _verifyTaskStatistic.HashNotMatchedBytes, FailedFileCount = _verifyTaskStatistic.FailedFileCount};
 
-            return result;
+                return result;
+            }
         }
 
         public System.Collections.Generic.List<string> GetVerifyStatisticsText(VerifyTaskStatistics statistics)

@@ -147,19 +147,34 @@ namespace pdrcmd.Tests
         public void ProtocolListsFilesOfTheChosenType()
         {
             using Workspace ws = new Workspace();
-            CopyWithDanglingLink(ws, _s3.NewBucket());
-
-            foreach (string strType in new[] { "SUCCESS", "FAILURES", "ALL" })
+            // a time zone half an hour off the hour, whose offset the log and the protocol must give in full
+            Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+            TimeZoneInfo.ClearCachedData();
+            try
             {
-                Assert.Contains("Protocol successfully generated.", ws.Run("--task", "1", "protocol", "--type", strType, "--file", Path.Combine(ws.Root, strType)));
+                CopyWithDanglingLink(ws, _s3.NewBucket());
+
+                // each protocol from a thread of its own: the lock that one takes must be free for the next
+                foreach (string strType in new[] { "SUCCESS", "FAILURES", "ALL" })
+                {
+                    System.Threading.Tasks.Task<string> protocol = System.Threading.Tasks.Task.Factory.StartNew(() => ws.Run("--task", "1", "protocol", "--type", strType, "--file", Path.Combine(ws.Root, strType)), System.Threading.Tasks.TaskCreationOptions.LongRunning);
+                    Assert.True(protocol.Wait(TimeSpan.FromSeconds(30)), strType + " protocol is blocked");
+                    Assert.Contains("Protocol successfully generated.", protocol.Result);
+                }
             }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", null);
+                TimeZoneInfo.ClearCachedData();
+            }
+            Assert.Matches(@"^S \d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\+05:30 - ", System.IO.File.ReadAllLines(Path.Combine(ws.Root, "pdr_log_1.log")).First(x => x.StartsWith("S ")));
 
             string[] success = System.IO.File.ReadAllLines(Path.Combine(ws.Root, "SUCCESS"));
             string[] failures = System.IO.File.ReadAllLines(Path.Combine(ws.Root, "FAILURES"));
             string[] all = System.IO.File.ReadAllLines(Path.Combine(ws.Root, "ALL"));
             Assert.Equal(2, success.Count(x => x.StartsWith("i ") && x.EndsWith(".txt - File has been uploaded.")));
             Assert.DoesNotContain(success, x => x.Contains("/link.txt"));
-            Assert.Single(failures, x => x.StartsWith("S ") && x.EndsWith(" - /link.txt - Failed to upload file. (Reason: Read)"));
+            Assert.Single(failures, x => x.StartsWith("S ") && x.EndsWith("+05:30 - /link.txt - Failed to upload file. (Reason: Read)"));
             Assert.DoesNotContain(failures, x => x.Contains("uploaded"));
             Assert.Equal(3, all.Count(x => x.Contains(".txt - ")));
             Assert.Contains(all, x => x.EndsWith("* Files successfully copied: 2"));
@@ -256,6 +271,12 @@ namespace pdrcmd.Tests
             ws.WriteConfig(new { SourceType = "s3", SourcePath = "", TargetType = "s3", TargetPath = "", SourceOptions = Workspace.Target(_s3, "absent"), TargetOptions = Workspace.Target(_s3, strBucket) });
             Assert.Contains("Bucket 'absent' on '" + _s3.Url + "' does not exist or is not accessible.", ws.Run("copy"));
             Assert.False(System.IO.File.Exists(Path.Combine(ws.Root, "pdr_tasks.db")));
+
+            // a task chosen by its alias is not held up by another whose source is gone
+            ws.WriteFile("a.txt", "alpha");
+            ws.WriteConfig(ws.FileSystemTask(_s3, strBucket, "chosen", "chosen"), new { Alias = "other", SourceType = "filesystem", SourcePath = Path.Combine(ws.Root, "absent"), TargetType = "s3", TargetPath = "", TargetOptions = Workspace.Target(_s3, strBucket) });
+            Assert.Contains("* Files successfully copied: 1", ws.Run("--alias", "chosen", "copy"));
+            Assert.Equal(["chosen/a.txt"], _s3.Keys(strBucket));
         }
 
         [Fact]

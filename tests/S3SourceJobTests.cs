@@ -105,6 +105,13 @@ namespace pdrcmd.Tests
             ws.Query("pdr_files_1.db", "UPDATE Statistics SET SucceedFiles=0, FailedFiles=30, SucceedBytes=0");
 
             Assert.Contains("* Files successfully copied: 30" + Environment.NewLine + "* File copy failures: 0", ws.Run("retry"));
+
+            // objects opened but whose properties cannot be read, as moto gives no retention: each fails on that, none waits for a connection
+            ws.WriteConfigWithSettings(new { Threads = 1 }, new { Alias = "locked", SourceType = "s3", SourcePath = "many", TargetType = "s3", TargetPath = "locked", SourceOptions = sourceOptions, TargetOptions = Workspace.Target(_s3, _target), CopyOptions = new { ObjectLock = true } });
+            ws.Run("copy");
+            string[] log = System.IO.File.ReadAllLines(Path.Combine(ws.Root, "pdr_log_2.log"));
+            Assert.Equal(30, log.Count(x => x.Contains(" - Failed to get object retention (GetObjectProperties): ")));
+            Assert.DoesNotContain(log, x => x.Contains("Failed to read object"));
         }
 
         [Fact]
