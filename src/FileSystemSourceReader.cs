@@ -204,15 +204,7 @@ namespace pdrcmd
                 {
                     File objQueue = new File();
 
-                    string relativePath = Path.GetRelativePath(_task.SrcPath, directoryPath);
-                    if (string.Compare(relativePath, ".") == 0)
-                    {
-                        objQueue.RelativePath = string.Empty;
-                    }
-                    else
-                    {
-                        objQueue.RelativePath = relativePath;
-                    }
+                    objQueue.RelativePath = strRelativePath;
 
                     objQueue.Status = Status.FAILED;
                     objQueue.FailureReason = FailureCategory.READ;
